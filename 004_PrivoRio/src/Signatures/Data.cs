@@ -1,0 +1,8 @@
+namespace PrivoRio.Signatures
+{
+    public abstract class Data
+    {
+        public abstract byte[] Sign();
+        public abstract int Verify();
+    }
+}

@@ -1,0 +1,11 @@
+using VnptHashSignatures.Common;
+using Newtonsoft.Json;
+
+namespace PrivoRio.Signatures
+{
+    public class DataHashAlogrithm
+    {
+        public const string SHA1 = "SHA1";
+        public const string SHA256 = "SHA256";
+    }
+}

@@ -1,0 +1,21 @@
+using System;
+using System.Windows.Forms;
+using SelnoTra;
+
+namespace ScannerStartup
+{
+    static class ProgramEntry
+    {
+        /// <summary>
+        /// The main entry point for the application.
+        /// </summary>
+        [STAThread]
+        static void Main()
+        {
+            Application.EnableVisualStyles();
+            // Must run before any window is created, or Windows Forms throws.
+            Application.SetCompatibleTextRenderingDefault(false);
+            Application.Run(new MainForm());
+        }
+    }
+}

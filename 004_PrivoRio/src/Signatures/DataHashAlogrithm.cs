@@ -1,4 +1,3 @@
-using VnptHashSignatures.Common;
 using Newtonsoft.Json;
 
 namespace PrivoRio.Signatures

@@ -1,9 +1,5 @@
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography;
-using PrivoRio.CertManagers;
-using VnptHashSignatures.Interface;
-using VnptHashSignatures.Common;
-using PrivoRio.Helpers;
 namespace PrivoRio.Signatures
 {
     public class DataSigner

@@ -93,6 +93,7 @@ namespace SelnoTra
             pdfTempPath = "";
             InitializeComponent();
             lOptions = new LanguageOption();
+            SetVariables();
             this.Activate();
             this.FormClosing += new FormClosingEventHandler(Form_FormClosing);
             this.TopLevel = true;
@@ -144,7 +145,7 @@ namespace SelnoTra
             cb_blackWhite.Text = lOptions.LANGUAGE_DICT["BLACK_WHITE_TEXT"];
             cb_showUI.Text = lOptions.LANGUAGE_DICT["SHOW_UI_TEXT"];
             cb_useDuplex.Text = lOptions.LANGUAGE_DICT["USE_DUPLEX_TEXT"];
-            btn_cancelScan.Text = lOptions.LANGUAGE_DICT["SCAN_TEXT"];
+            btn_scan.Text = lOptions.LANGUAGE_DICT["SCAN_TEXT"];
             IS_CONTINUE_TEXT = lOptions.LANGUAGE_DICT["MSG_SCAN_IS_CONTINUE_TEXT"];
             TITLE = lOptions.LANGUAGE_DICT["MSG_TITLE_TEXT"];
         }

@@ -1,0 +1,8 @@
+using SelnoTra;
+
+namespace PrivoRio.Common
+{
+    public class FileUtils : SelnoTraCommon
+    {
+    }
+}

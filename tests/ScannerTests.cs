@@ -1,0 +1,83 @@
+using System;
+using System.IO;
+using iTextSharp.text.pdf;
+using Newtonsoft.Json.Linq;
+using SelnoTra;
+using Xunit;
+
+namespace Tests
+{
+    public class ScannerTests
+    {
+        static ScannerTests()
+        {
+            // MainForm reads its texts from the language files, as the start command installs them.
+            string folder = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "/VNPT/SCANNER/CAs";
+            Directory.CreateDirectory(folder);
+            foreach (string file in Directory.GetFiles(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Language")))
+            {
+                string target = Path.Combine(folder, Path.GetFileName(file));
+                if (!File.Exists(target))
+                {
+                    File.Copy(file, target);
+                }
+            }
+        }
+
+        /// <summary>Opens the scanner window as ScannerStartup does, presses Scan and answers the prompts.</summary>
+        public static MainForm Scan(string pages, bool saveFileAfterScan, params string[] answers)
+        {
+            Environment.SetEnvironmentVariable("SCANNER_PAGES", pages);
+            return Ui.Run(() => new MainForm { saveFileAfterScan = saveFileAfterScan }, form =>
+            {
+                Ui.Answer(answers);
+                Ui.Click(form, "btn_scan");
+            });
+        }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void ScanThenNoGivesOnePdfPagePerImage(bool saveFileAfterScan)
+        {
+            MainForm form = Scan(Ui.Pages(2), saveFileAfterScan, "No");
+
+            Assert.Equal(SCAN_RESULT.scScanComplete, form.scResult);
+            Assert.Equal(2, new PdfReader(form.scanFileSave).NumberOfPages);
+            Assert.Equal(saveFileAfterScan, form.scanFileSave.StartsWith(Path.GetTempPath() + "ScanTemp"));
+        }
+
+        [Fact]
+        public void YesScansAnotherPassIntoTheSamePdf()
+        {
+            MainForm form = Scan(Ui.Pages(2), false, "Yes", "No");
+
+            Assert.Equal(SCAN_RESULT.scScanComplete, form.scResult);
+            Assert.Equal(4, new PdfReader(form.scanFileSave).NumberOfPages);
+        }
+
+        [Fact]
+        public void NoPagesMeansNoScanner()
+        {
+            Assert.Equal(SCAN_RESULT.scNoScannerAvailable, Scan(Ui.TempFolder(), false).scResult);
+        }
+
+        [Fact]
+        public void ClosingBeforeScanIsAUserCancel()
+        {
+            Assert.Equal(SCAN_RESULT.scUserCancel, Ui.Run(() => new MainForm(), form => form.Close()).scResult);
+        }
+
+        [Fact]
+        public void GetDataScannedChecksThePathAndReadsTheFile()
+        {
+            Assert.Equal((int)SCAN_RESULT.scInvalidArg, JObject.Parse(SelnoTraCommon.GetDataScanned(""))["code"].Value<int>());
+
+            string file = Path.Combine(Ui.TempFolder(), "scan.pdf");
+            File.WriteAllBytes(file, new byte[] { 1, 2, 3 });
+            JObject result = JObject.Parse(SelnoTraCommon.GetDataScanned(file));
+            Assert.Equal((int)SCAN_RESULT.scScanComplete, result["code"].Value<int>());
+            Assert.Equal("AQID", result["data"].Value<string>());
+        }
+    }
+}

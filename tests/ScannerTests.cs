@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Windows.Forms;
 using iTextSharp.text.pdf;
 using Newtonsoft.Json.Linq;
 using SelnoTra;
@@ -28,11 +29,14 @@ namespace Tests
         public static MainForm Scan(string pages, bool saveFileAfterScan, params string[] answers)
         {
             Environment.SetEnvironmentVariable("SCANNER_PAGES", pages);
-            return Ui.Run(() => new MainForm { saveFileAfterScan = saveFileAfterScan }, form =>
+            MainForm form = null;
+            Ui.Run(() =>
             {
-                Ui.Answer(answers);
-                Ui.Click(form, "btn_scan");
-            });
+                form = new MainForm { saveFileAfterScan = saveFileAfterScan };
+                form.Shown += (s, e) => Ui.Click(form, "btn_scan");
+                Application.Run(form);
+            }, answers);
+            return form;
         }
 
         [Theory]
@@ -65,7 +69,14 @@ namespace Tests
         [Fact]
         public void ClosingBeforeScanIsAUserCancel()
         {
-            Assert.Equal(SCAN_RESULT.scUserCancel, Ui.Run(() => new MainForm(), form => form.Close()).scResult);
+            MainForm form = null;
+            Ui.Run(() =>
+            {
+                form = new MainForm();
+                form.Shown += (s, e) => form.Close();
+                Application.Run(form);
+            });
+            Assert.Equal(SCAN_RESULT.scUserCancel, form.scResult);
         }
 
         [Fact]

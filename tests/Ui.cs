@@ -12,7 +12,7 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// Runs forms as the programs do, on an STA thread with a message loop, and answers dialogs by
+    /// Runs windows and dialogs as the programs do, on an STA thread, and answers the dialogs by
     /// clicking their buttons.
     /// </summary>
     public static class Ui
@@ -42,52 +42,44 @@ namespace Tests
         }
 
         /// <summary>
-        /// Clicks, once a modal dialog is open, its button with the next answer's text. Call on the
-        /// UI thread before the dialogs open.
+        /// Runs work on a new STA thread, as a program's main thread. Each modal dialog it opens gets
+        /// the next answer: its button with that text is clicked. A dialog with no such button stays
+        /// open and the run fails after the timeout; so does a run that leaves answers unused.
         /// </summary>
-        public static void Answer(params string[] answers)
+        public static void Run(Action work, params string[] answers)
         {
-            int next = 0;
-            System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 200 };
-            timer.Tick += (s, e) =>
-            {
-                foreach (Form dialog in Application.OpenForms.Cast<Form>().Where(f => f.Modal && next < answers.Length))
-                {
-                    Button button = dialog.Controls.OfType<Button>().FirstOrDefault(b => b.Text.Replace("&", "") == answers[next]);
-                    if (button != null)
-                    {
-                        next++;
-                        button.PerformClick();
-                        return;
-                    }
-                }
-            };
-            timer.Start();
-        }
-
-        /// <summary>Runs the message loop of a form made on a new STA thread until it closes.</summary>
-        public static T Run<T>(Func<T> create, Action<T> whenShown, int timeoutSeconds = 60) where T : Form
-        {
-            T form = null;
             Exception error = null;
+            int next = 0;
             Thread thread = new Thread(() =>
             {
-                try
+                using (System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 200 })
                 {
-                    form = create();
-                    form.Shown += (s, e) => whenShown(form);
-                    Application.Run(form);
-                }
-                catch (Exception ex)
-                {
-                    error = ex;
+                    timer.Tick += (s, e) =>
+                    {
+                        Button button = Application.OpenForms.Cast<Form>().Where(f => f.Modal && next < answers.Length)
+                            .SelectMany(f => f.Controls.OfType<Button>()).FirstOrDefault(b => b.Text.Replace("&", "") == answers[next]);
+                        if (button != null)
+                        {
+                            next++;
+                            button.PerformClick();
+                        }
+                    };
+                    timer.Start();
+                    try
+                    {
+                        work();
+                    }
+                    catch (Exception ex)
+                    {
+                        error = ex;
+                    }
                 }
             });
             thread.SetApartmentState(ApartmentState.STA);
             thread.Start();
-            Assert.True(thread.Join(timeoutSeconds * 1000), "the window did not close");
+            Assert.True(thread.Join(60000), "the program did not end");
             Assert.Null(error);
-            return form;
+            Assert.Equal(answers.Length, next);
         }
 
         public static void Click(Control parent, string name)

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
@@ -42,9 +43,10 @@ namespace Tests
         }
 
         /// <summary>
-        /// Runs work on a new STA thread, as a program's main thread. Each modal dialog it opens gets
-        /// the next answer: its button with that text is clicked. A dialog with no such button stays
-        /// open and the run fails after the timeout; so does a run that leaves answers unused.
+        /// Runs work on a new STA thread, as a program's main thread. Each answer goes to a modal
+        /// dialog, of this thread or another, in turn: its button with that text is clicked, or its list
+        /// item with that text selected. A dialog with no such control stays open and the run fails
+        /// after the timeout; so does a run that leaves answers unused.
         /// </summary>
         public static void Run(Action work, params string[] answers)
         {
@@ -56,12 +58,26 @@ namespace Tests
                 {
                     timer.Tick += (s, e) =>
                     {
-                        Button button = Application.OpenForms.Cast<Form>().Where(f => f.Modal && next < answers.Length)
-                            .SelectMany(f => f.Controls.OfType<Button>()).FirstOrDefault(b => b.Text.Replace("&", "") == answers[next]);
-                        if (button != null)
+                        foreach (Form dialog in Application.OpenForms.Cast<Form>().Where(f => f.Modal && next < answers.Length).ToList())
                         {
-                            next++;
-                            button.PerformClick();
+                            Control button = All(dialog).FirstOrDefault(c => c is Button && c.Text.Replace("&", "") == answers[next]);
+                            ListViewItem item = All(dialog).OfType<ListView>().SelectMany(l => l.Items.Cast<ListViewItem>()).FirstOrDefault(i => i.Text == answers[next]);
+                            if (button != null || item != null)
+                            {
+                                next++;
+                                dialog.BeginInvoke(new Action(() =>
+                                {
+                                    if (item != null)
+                                    {
+                                        item.Selected = true;
+                                    }
+                                    else
+                                    {
+                                        ((Button)button).PerformClick();
+                                    }
+                                }));
+                                return;
+                            }
                         }
                     };
                     timer.Start();
@@ -80,6 +96,11 @@ namespace Tests
             Assert.True(thread.Join(60000), "the program did not end");
             Assert.Null(error);
             Assert.Equal(answers.Length, next);
+        }
+
+        private static IEnumerable<Control> All(Control parent)
+        {
+            return parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
         }
 
         public static void Click(Control parent, string name)

@@ -1,0 +1,79 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Security.Cryptography.X509Certificates;
+using Xunit;
+
+namespace Tests
+{
+    [CollectionDefinition("pki")]
+    public class PkiCollection : ICollectionFixture<Pki>
+    {
+    }
+
+    /// <summary>
+    /// A test CA made with openssl and the users it signs: Alice and Bob, valid now, and Old, expired.
+    /// Their PKCS#12 files are imported into the user's store with certmgr, and removed at the end.
+    /// Alice's certificate is also on a SoftHSM token.
+    /// </summary>
+    public class Pki : IDisposable
+    {
+        public const string Library = "/usr/lib/softhsm/libsofthsm2.so";
+        public readonly string Folder = Ui.TempFolder();
+        public readonly X509Certificate2 Alice, Bob, Old;
+
+        public Pki()
+        {
+            File.WriteAllText(Folder + "/ca.cnf", "[ca]\ndefault_ca = test\n[test]\ndir = .\ndatabase = index.txt\nnew_certs_dir = .\nserial = serial\n"
+                + "certificate = ca.pem\nprivate_key = ca.key\ndefault_md = sha256\npolicy = any\nunique_subject = no\ndefault_crl_days = 30\n[any]\ncommonName = supplied\n");
+            File.WriteAllText(Folder + "/index.txt", "");
+            File.WriteAllText(Folder + "/serial", "1000\n");
+            Run("openssl", "req -x509 -newkey rsa:2048 -nodes -keyout ca.key -out ca.pem -days 3650 -subj /CN=TestCA");
+            Alice = User("Alice", "-days 365");
+            Bob = User("Bob", "-days 365");
+            Old = User("Old", "-startdate 20200101000000Z -enddate 20210101000000Z");
+
+            Environment.SetEnvironmentVariable("SOFTHSM2_CONF", Folder + "/softhsm2.conf");
+            File.WriteAllText(Folder + "/softhsm2.conf", "directories.tokendir = " + Folder + "/tokens\n");
+            Directory.CreateDirectory(Folder + "/tokens");
+            Run("softhsm2-util", "--init-token --free --label test --pin 1234 --so-pin 1234");
+            Run("openssl", "x509 -in Alice.pem -outform DER -out Alice.der");
+            Run("pkcs11-tool", "--module " + Library + " --login --pin 1234 --write-object Alice.der --type cert --id 01");
+        }
+
+        public X509Certificate2 User(string name, string validity)
+        {
+            Run("openssl", "req -newkey rsa:2048 -nodes -keyout " + name + ".key -out " + name + ".csr -subj /CN=" + name);
+            Run("openssl", "ca -config ca.cnf -batch -notext -in " + name + ".csr -out " + name + ".pem " + validity);
+            Run("openssl", "pkcs12 -export -inkey " + name + ".key -in " + name + ".pem -out " + name + ".pfx -passout pass:test -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1");
+            Run("certmgr", "-add -c -p test My " + name + ".pfx");
+            Run("certmgr", "-importKey -c -p test My " + name + ".pfx");
+            return new X509Certificate2(Folder + "/" + name + ".pem");
+        }
+
+        /// <summary>Runs a command in the CA folder and returns its output; it must succeed.</summary>
+        public string Run(string command, string arguments)
+        {
+            ProcessStartInfo start = new ProcessStartInfo(command, arguments) { WorkingDirectory = Folder, UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
+            using (Process process = Process.Start(start))
+            {
+                string output = process.StandardOutput.ReadToEnd();
+                string errors = process.StandardError.ReadToEnd();
+                process.WaitForExit();
+                Assert.True(process.ExitCode == 0, command + " " + arguments + ": " + errors);
+                return output;
+            }
+        }
+
+        public void Dispose()
+        {
+            X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
+            store.Open(OpenFlags.ReadWrite);
+            foreach (X509Certificate2 certificate in new[] { Alice, Bob, Old })
+            {
+                store.Remove(certificate);
+            }
+            store.Close();
+        }
+    }
+}

@@ -1,7 +1,8 @@
+extern alias lgpl;
 using System;
 using System.IO;
 using System.Windows.Forms;
-using iTextSharp.text.pdf;
+using lgpl::iTextSharp.text.pdf;
 using Newtonsoft.Json.Linq;
 using SelnoTra;
 using Xunit;

@@ -44,58 +44,69 @@ namespace Tests
 
         /// <summary>
         /// Runs work on a new STA thread, as a program's main thread. Each answer goes to a modal
-        /// dialog, of this thread or another, in turn: its button with that text is clicked, or its list
-        /// item with that text selected. A dialog with no such control stays open and the run fails
-        /// after the timeout; so does a run that leaves answers unused.
+        /// dialog, of that thread or another, in turn: its button with that text is clicked, or its
+        /// list item with that text selected, on the dialog's own thread. A dialog with no such
+        /// control stays open and the run fails after a minute; so does a run that leaves answers unused.
         /// </summary>
         public static void Run(Action work, params string[] answers)
         {
             Exception error = null;
-            int next = 0;
             Thread thread = new Thread(() =>
             {
-                using (System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 200 })
+                try
                 {
-                    timer.Tick += (s, e) =>
-                    {
-                        foreach (Form dialog in Application.OpenForms.Cast<Form>().Where(f => f.Modal && next < answers.Length).ToList())
-                        {
-                            Control button = All(dialog).FirstOrDefault(c => c is Button && c.Text.Replace("&", "") == answers[next]);
-                            ListViewItem item = All(dialog).OfType<ListView>().SelectMany(l => l.Items.Cast<ListViewItem>()).FirstOrDefault(i => i.Text == answers[next]);
-                            if (button != null || item != null)
-                            {
-                                next++;
-                                dialog.BeginInvoke(new Action(() =>
-                                {
-                                    if (item != null)
-                                    {
-                                        item.Selected = true;
-                                    }
-                                    else
-                                    {
-                                        ((Button)button).PerformClick();
-                                    }
-                                }));
-                                return;
-                            }
-                        }
-                    };
-                    timer.Start();
-                    try
-                    {
-                        work();
-                    }
-                    catch (Exception ex)
-                    {
-                        error = ex;
-                    }
+                    work();
+                }
+                catch (Exception ex)
+                {
+                    error = ex;
                 }
             });
             thread.SetApartmentState(ApartmentState.STA);
             thread.Start();
-            Assert.True(thread.Join(60000), "the program did not end");
+            int next = 0;
+            for (DateTime end = DateTime.Now.AddMinutes(1); !thread.Join(200) && DateTime.Now < end;)
+            {
+                if (next < answers.Length && Answer(answers[next]))
+                {
+                    next++;
+                }
+            }
+            Assert.True(thread.Join(0), "the program did not end");
             Assert.Null(error);
             Assert.Equal(answers.Length, next);
+        }
+
+        private static bool Answer(string answer)
+        {
+            try
+            {
+                foreach (Form dialog in Application.OpenForms.Cast<Form>().Where(f => f.Modal && f.Visible && f.IsHandleCreated).ToList())
+                {
+                    Button button = All(dialog).OfType<Button>().FirstOrDefault(b => b.Text.Replace("&", "") == answer);
+                    ListViewItem item = All(dialog).OfType<ListView>().SelectMany(l => l.Items.Cast<ListViewItem>()).FirstOrDefault(i => i.Text == answer);
+                    if (button != null || item != null)
+                    {
+                        dialog.BeginInvoke(new Action(() =>
+                        {
+                            if (item != null)
+                            {
+                                item.Selected = true;
+                            }
+                            else
+                            {
+                                button.PerformClick();
+                            }
+                        }));
+                        return true;
+                    }
+                }
+            }
+            catch (InvalidOperationException)
+            {
+                // The forms changed while they were looked at; look again.
+            }
+            return false;
         }
 
         private static IEnumerable<Control> All(Control parent)

@@ -12,15 +12,16 @@ namespace Tests
     }
 
     /// <summary>
-    /// A test CA made with openssl and the users it signs: Alice and Bob, valid now, and Old, expired.
-    /// Their PKCS#12 files are imported into the user's store with certmgr, and removed at the end.
-    /// Alice's certificate is also on a SoftHSM token.
+    /// A test CA made with openssl and the users it signs: Alice and Bob, valid now (Bob revoked, in
+    /// the CA's CRL ca.crl), and Old, expired. Their PKCS#12 files are imported into the user's store
+    /// with certmgr, the CA's certificate too; all are removed at the end. Alice's certificate is also
+    /// on a SoftHSM token. Another CA signs the CRL other.crl.
     /// </summary>
     public class Pki : IDisposable
     {
         public const string Library = "/usr/lib/softhsm/libsofthsm2.so";
         public readonly string Folder = Ui.TempFolder();
-        public readonly X509Certificate2 Alice, Bob, Old;
+        public readonly X509Certificate2 Alice, Bob, Old, Ca, OtherCa;
 
         public Pki()
         {
@@ -32,6 +33,13 @@ namespace Tests
             Alice = User("Alice", "-days 365");
             Bob = User("Bob", "-days 365");
             Old = User("Old", "-startdate 20200101000000Z -enddate 20210101000000Z");
+            Run("openssl", "ca -config ca.cnf -revoke Bob.pem");
+            Run("openssl", "ca -config ca.cnf -gencrl -out ca.crl");
+            Run("openssl", "req -x509 -newkey rsa:2048 -nodes -keyout other.key -out other.pem -days 3650 -subj /CN=OtherCA");
+            Run("openssl", "ca -config ca.cnf -gencrl -cert other.pem -keyfile other.key -out other.crl");
+            Ca = new X509Certificate2(Folder + "/ca.pem");
+            OtherCa = new X509Certificate2(Folder + "/other.pem");
+            Store(store => store.Add(Ca));
 
             Environment.SetEnvironmentVariable("SOFTHSM2_CONF", Folder + "/softhsm2.conf");
             File.WriteAllText(Folder + "/softhsm2.conf", "directories.tokendir = " + Folder + "/tokens\n");
@@ -65,15 +73,23 @@ namespace Tests
             }
         }
 
-        public void Dispose()
+        private static void Store(Action<X509Store> change)
         {
             X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
             store.Open(OpenFlags.ReadWrite);
-            foreach (X509Certificate2 certificate in new[] { Alice, Bob, Old })
-            {
-                store.Remove(certificate);
-            }
+            change(store);
             store.Close();
+        }
+
+        public void Dispose()
+        {
+            Store(store =>
+            {
+                foreach (X509Certificate2 certificate in new[] { Alice, Bob, Old, Ca })
+                {
+                    store.Remove(certificate);
+                }
+            });
         }
     }
 }

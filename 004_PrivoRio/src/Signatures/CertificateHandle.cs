@@ -3,11 +3,16 @@ using System.Collections.Generic;
 using System.Configuration;
 using System.Globalization;
 using System.Linq;
+using System.Net;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using System.Windows.Forms;
 using Newtonsoft.Json;
+using Org.BouncyCastle.Asn1.X509;
+using Org.BouncyCastle.Ocsp;
+using Org.BouncyCastle.X509;
+using Org.BouncyCastle.X509.Extension;
 using PrivoRio.Common;
 using PrivoRio.Token;
 
@@ -237,6 +242,191 @@ namespace PrivoRio.Signatures
                 "Thumbprint: " + certificate.Thumbprint);
             ShowDialog("Certificate", details, "OK");
             return 1;
+        }
+
+        // Validation. The plain forms take serial numbers of store certificates, the *Base64 forms the
+        // certificates in Base64 DER; a time is "dd/MM/yyyy HH:mm:ss", empty for now. 0 is good, 1 bad input.
+
+        private X509Certificate2 FromStore(string serial)
+        {
+            X509Certificate2 certificate = GetCertificate(serial);
+            if (certificate == null)
+            {
+                throw new ArgumentException("No certificate with serial " + serial);
+            }
+            return certificate;
+        }
+
+        private static X509Certificate2 FromBase64(string der)
+        {
+            return new X509Certificate2(Convert.FromBase64String(der));
+        }
+
+        private static DateTime ParseTime(string time)
+        {
+            return string.IsNullOrEmpty(time) ? DateTime.Now : DateTime.ParseExact(time, DATE_FORMAT, CultureInfo.InvariantCulture);
+        }
+
+        private static Org.BouncyCastle.X509.X509Certificate ToBouncyCastle(X509Certificate2 certificate)
+        {
+            return new Org.BouncyCastle.X509.X509CertificateParser().ReadCertificate(certificate.RawData);
+        }
+
+        private static int Check(string name, Func<int> check)
+        {
+            try
+            {
+                return check();
+            }
+            catch (Exception ex)
+            {
+                Utils.LOG(name, ex.Message);
+                return 1;
+            }
+        }
+
+        /// <returns>2 when the certificate is not valid at that time.</returns>
+        public int CheckValidTime(string cert, string time)
+        {
+            return Check("CheckValidTime", () => ValidTime(FromStore(cert), time));
+        }
+
+        public int CheckValidTimeBase64(string cert, string time)
+        {
+            return Check("CheckValidTime", () => ValidTime(FromBase64(cert), time));
+        }
+
+        private static int ValidTime(X509Certificate2 certificate, string time)
+        {
+            return IsValidAt(certificate, ParseTime(time)) ? 0 : 2;
+        }
+
+        /// <returns>2 not valid at that time, 3 not signed by the issuer.</returns>
+        public int ValidateCertificate(string cert, string issuer, string time)
+        {
+            return Check("ValidateCertificate", () => Validate(FromStore(cert), FromStore(issuer), time));
+        }
+
+        public int ValidateCertificateBase64(string cert, string issuer, string time)
+        {
+            return Check("ValidateCertificate", () => Validate(FromBase64(cert), FromBase64(issuer), time));
+        }
+
+        private static int Validate(X509Certificate2 certificate, X509Certificate2 issuer, string time)
+        {
+            if (ValidTime(certificate, time) != 0)
+            {
+                return 2;
+            }
+            try
+            {
+                ToBouncyCastle(certificate).Verify(ToBouncyCastle(issuer).GetPublicKey());
+                return 0;
+            }
+            catch (Org.BouncyCastle.Security.GeneralSecurityException)
+            {
+                return 3;
+            }
+        }
+
+        /// <summary>
+        /// Asks the OCSP responder at url, or at the certificate's own OCSP address when url is empty.
+        /// </summary>
+        /// <returns>2 revoked, 3 unknown, 4 no answer.</returns>
+        public int CheckOCSP(string cert, string issuer, string url)
+        {
+            return Check("CheckOCSP", () => Ocsp(FromStore(cert), FromStore(issuer), url));
+        }
+
+        public int CheckOCSPBase64(string cert, string issuer, string url)
+        {
+            return Check("CheckOCSP", () => Ocsp(FromBase64(cert), FromBase64(issuer), url));
+        }
+
+        private static int Ocsp(X509Certificate2 certificate, X509Certificate2 issuer, string url)
+        {
+            Org.BouncyCastle.X509.X509Certificate bcCertificate = ToBouncyCastle(certificate);
+            Org.BouncyCastle.X509.X509Certificate bcIssuer = ToBouncyCastle(issuer);
+            if (string.IsNullOrEmpty(url))
+            {
+                url = AuthorityInformationAccess.GetInstance(X509ExtensionUtilities.FromExtensionValue(bcCertificate.GetExtensionValue(X509Extensions.AuthorityInfoAccess)))
+                    .GetAccessDescriptions().First(a => a.AccessMethod.Equals(AccessDescription.IdADOcsp)).AccessLocation.Name.ToString();
+            }
+            OcspReqGenerator generator = new OcspReqGenerator();
+            generator.AddRequest(new CertificateID(CertificateID.HashSha1, bcIssuer, bcCertificate.SerialNumber));
+            byte[] request = generator.Generate().GetEncoded();
+            BasicOcspResp answer;
+            try
+            {
+                using (WebClient client = new WebClient())
+                {
+                    client.Headers[HttpRequestHeader.ContentType] = "application/ocsp-request";
+                    answer = (BasicOcspResp)new OcspResp(client.UploadData(url, request)).GetResponseObject();
+                }
+                // The answer counts when the issuer signed it, or a responder whose certificate the issuer signed.
+                if (!answer.Verify(bcIssuer.GetPublicKey()) && !answer.GetCerts().Any(c => c.IsSignatureValid(bcIssuer.GetPublicKey()) && answer.Verify(c.GetPublicKey())))
+                {
+                    throw new InvalidOperationException("The OCSP answer is not signed for the issuer");
+                }
+            }
+            catch (Exception ex)
+            {
+                Utils.LOG("CheckOCSP", url + ": " + ex.Message);
+                return 4;
+            }
+            object status = answer.Responses.First(r => r.GetCertID().SerialNumber.Equals(bcCertificate.SerialNumber)).GetCertStatus();
+            return status == CertificateStatus.Good ? 0 : status is RevokedStatus ? 2 : 3;
+        }
+
+        /// <summary>
+        /// Checks the CRL at url (http, or a file path), or at the certificate's own distribution point
+        /// when url is empty.
+        /// </summary>
+        /// <returns>2 revoked at that time, 3 bad CRL signature, 4 no CRL.</returns>
+        public int CheckCRL(string cert, string issuer, string url, string time)
+        {
+            return Check("CheckCRL", () => Crl(FromStore(cert), FromStore(issuer), url, time));
+        }
+
+        public int CheckCRLBase64(string cert, string issuer, string url, string time)
+        {
+            return Check("CheckCRL", () => Crl(FromBase64(cert), FromBase64(issuer), url, time));
+        }
+
+        private static int Crl(X509Certificate2 certificate, X509Certificate2 issuer, string url, string time)
+        {
+            Org.BouncyCastle.X509.X509Certificate bcCertificate = ToBouncyCastle(certificate);
+            DateTime at = ParseTime(time);
+            if (string.IsNullOrEmpty(url))
+            {
+                url = CrlDistPoint.GetInstance(X509ExtensionUtilities.FromExtensionValue(bcCertificate.GetExtensionValue(X509Extensions.CrlDistributionPoints)))
+                    .GetDistributionPoints().SelectMany(p => GeneralNames.GetInstance(p.DistributionPointName.Name).GetNames()).First().Name.ToString();
+            }
+            X509Crl crl;
+            try
+            {
+                byte[] data = url.StartsWith("http", StringComparison.OrdinalIgnoreCase) ? new WebClient().DownloadData(url) : System.IO.File.ReadAllBytes(url);
+                crl = new X509CrlParser().ReadCrl(data);
+                if (crl == null)
+                {
+                    throw new System.IO.InvalidDataException("Not a CRL");
+                }
+            }
+            catch (Exception ex)
+            {
+                Utils.LOG("CheckCRL", url + ": " + ex.Message);
+                return 4;
+            }
+            try
+            {
+                crl.Verify(ToBouncyCastle(issuer).GetPublicKey());
+            }
+            catch (Org.BouncyCastle.Security.GeneralSecurityException)
+            {
+                return 3;
+            }
+            X509CrlEntry entry = crl.GetRevokedCertificate(bcCertificate.SerialNumber);
+            return entry != null && entry.RevocationDate.ToLocalTime() <= at ? 2 : 0;
         }
     }
 }

@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Security.Cryptography.X509Certificates;
 using Xunit;
 
@@ -22,6 +24,7 @@ namespace Tests
         public const string Library = "/usr/lib/softhsm/libsofthsm2.so";
         public readonly string Folder = Ui.TempFolder();
         public readonly X509Certificate2 Alice, Bob, Old, Ca, OtherCa;
+        private readonly List<X509Certificate2> imported = new List<X509Certificate2>();
 
         public Pki()
         {
@@ -30,9 +33,23 @@ namespace Tests
             File.WriteAllText(Folder + "/index.txt", "");
             File.WriteAllText(Folder + "/serial", "1000\n");
             Run("openssl", "req -x509 -newkey rsa:2048 -nodes -keyout ca.key -out ca.pem -days 3650 -subj /CN=TestCA");
-            Alice = User("Alice", "-days 365");
-            Bob = User("Bob", "-days 365");
-            Old = User("Old", "-startdate 20200101000000Z -enddate 20210101000000Z");
+            string[] names = { "Alice", "Bob", "Old" };
+            string[] validity = { "-days 365", "-days 365", "-startdate 20200101000000Z -enddate 20210101000000Z" };
+            X509Certificate2[] users = new X509Certificate2[3];
+            // certmgr now and then leaves a certificate in the store without its key; it is made anew then.
+            for (int pass = 0; pass < 5 && users.Any(u => u == null || !HasKeyInStore(u)); pass++)
+            {
+                for (int i = 0; i < users.Length; i++)
+                {
+                    if (users[i] == null || !HasKeyInStore(users[i]))
+                    {
+                        users[i] = User(names[i], validity[i]);
+                    }
+                }
+            }
+            Alice = users[0];
+            Bob = users[1];
+            Old = users[2];
             Run("openssl", "ca -config ca.cnf -revoke Bob.pem");
             Run("openssl", "ca -config ca.cnf -gencrl -out ca.crl");
             Run("openssl", "req -x509 -newkey rsa:2048 -nodes -keyout other.key -out other.pem -days 3650 -subj /CN=OtherCA");
@@ -56,7 +73,15 @@ namespace Tests
             Run("openssl", "pkcs12 -export -inkey " + name + ".key -in " + name + ".pem -out " + name + ".pfx -passout pass:test -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1");
             Run("certmgr", "-add -c -p test My " + name + ".pfx");
             Run("certmgr", "-importKey -c -p test My " + name + ".pfx");
-            return new X509Certificate2(Folder + "/" + name + ".pem");
+            imported.Add(new X509Certificate2(Folder + "/" + name + ".pem"));
+            return imported.Last();
+        }
+
+        private static bool HasKeyInStore(X509Certificate2 certificate)
+        {
+            bool found = false;
+            Store(store => found = store.Certificates.Cast<X509Certificate2>().Any(c => c.Thumbprint == certificate.Thumbprint && c.HasPrivateKey));
+            return found;
         }
 
         /// <summary>Runs a command in the CA folder and returns its output; it must succeed.</summary>
@@ -85,7 +110,7 @@ namespace Tests
         {
             Store(store =>
             {
-                foreach (X509Certificate2 certificate in new[] { Alice, Bob, Old, Ca })
+                foreach (X509Certificate2 certificate in imported.Concat(new[] { Ca }))
                 {
                     store.Remove(certificate);
                 }

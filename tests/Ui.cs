@@ -44,8 +44,9 @@ namespace Tests
 
         /// <summary>
         /// Runs work on a new STA thread, as a program's main thread. Each answer goes to a modal
-        /// dialog, of that thread or another, in turn: its button with that text is clicked, or its
-        /// list item with that text selected, on the dialog's own thread. A dialog with no such
+        /// dialog, of that thread or another, in turn: its button with that text is clicked, its list
+        /// item with that text selected, or for "type:text" the text typed into its focused box, on
+        /// the dialog's own thread. A dialog with no such
         /// control stays open and the run fails after a minute; so does a run that leaves answers unused.
         /// </summary>
         public static void Run(Action work, params string[] answers)
@@ -83,6 +84,12 @@ namespace Tests
             {
                 foreach (Form dialog in Application.OpenForms.Cast<Form>().Where(f => f.Modal && f.Visible && f.IsHandleCreated).ToList())
                 {
+                    if (answer.StartsWith("type:") && dialog.ActiveControl != null)
+                    {
+                        Control box = dialog.ActiveControl;
+                        dialog.BeginInvoke(new Action(() => box.Text = answer.Substring(5)));
+                        return true;
+                    }
                     Button button = All(dialog).OfType<Button>().FirstOrDefault(b => b.Text.Replace("&", "") == answer);
                     ListViewItem item = All(dialog).OfType<ListView>().SelectMany(l => l.Items.Cast<ListViewItem>()).FirstOrDefault(i => i.Text == answer);
                     if (button != null || item != null)

@@ -73,6 +73,7 @@ namespace InternetExplorerModule
                     {
                         domain = content["domain"].Value<string>();
                         ConnectionDetails.domainConnect = domain;
+                        ConnectionDetails.domainWithoutHttp = domain == null ? null : System.Text.RegularExpressions.Regex.Replace(domain, "^https?://", "");
                     }
 
                 }

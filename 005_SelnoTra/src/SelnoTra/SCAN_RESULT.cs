@@ -20,6 +20,7 @@ namespace SelnoTra
         scScanFailed,
         scFileNull,
         scUserCancel,
-        scUnknown
+        scUnknown,
+        SCAN_RESULT_ERROR
     }
 }

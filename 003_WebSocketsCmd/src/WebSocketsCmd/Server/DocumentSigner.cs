@@ -851,6 +851,7 @@ namespace WebSocketsCmd.Server
                     return CreateJsonResult(-1, "", "Invalid params");
                 }
                 ShowCertListDialog = val;
+                CertificateHandle.ShowCertListDialog = val;
                 return CreateJsonResult(1, "", "Success");
             }
         }

@@ -219,6 +219,8 @@ namespace Tests
             Assert.Equal(Path.ChangeExtension(docx, ".pdf"), result["data"]["baseData"].Value<string>());
             Assert.Equal(1, new PdfReader(Path.ChangeExtension(docx, ".pdf")).NumberOfPages);
             Assert.Contains("\"code\":-1", signer.ConvertOfficeToPdf(new JArray(docx + ".missing", "")));
+            Assert.Contains("\"code\":-1", signer.ConvertOfficeToPdf(new JArray()));
+            Assert.Contains("\"code\":-1", signer.ConvertOfficeToPdf(new JArray("", "x.pdf")));
         }
     }
 }

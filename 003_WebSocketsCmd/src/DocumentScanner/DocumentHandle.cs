@@ -15,6 +15,10 @@ namespace DocumentScanner
         {
             try
             {
+                if (!File.Exists(input))
+                {
+                    throw new FileNotFoundException("No such file to convert: " + input);
+                }
                 if (string.IsNullOrEmpty(output))
                 {
                     output = Path.ChangeExtension(input, ".pdf");

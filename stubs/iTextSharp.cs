@@ -43,6 +43,11 @@ namespace iTextSharp.text
             get { return Inner.Height; }
         }
 
+        public float Width
+        {
+            get { return Inner.Width; }
+        }
+
         public int Alignment
         {
             get { return Inner.Alignment; }

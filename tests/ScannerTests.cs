@@ -1,6 +1,10 @@
 extern alias lgpl;
 using System;
+using System.Globalization;
 using System.IO;
+using System.Linq;
+using System.Text;
+using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using lgpl::iTextSharp.text.pdf;
 using Newtonsoft.Json.Linq;
@@ -45,10 +49,14 @@ namespace Tests
         [InlineData(true)]
         public void ScanThenNoGivesOnePdfPagePerImage(bool saveFileAfterScan)
         {
-            MainForm form = Scan(Ui.Pages(2), saveFileAfterScan, "No");
+            MainForm form = Scan(Ui.Pages(2, 230), saveFileAfterScan, "No");
 
             Assert.Equal(SCAN_RESULT.scScanComplete, form.scResult);
-            Assert.Equal(2, new PdfReader(form.scanFileSave).NumberOfPages);
+            PdfReader pdf = new PdfReader(form.scanFileSave);
+            Assert.Equal(2, pdf.NumberOfPages);
+            // A letter-shaped page is drawn within the A4 width: "w 0 0 h x y cm" places the image.
+            string[] place = Regex.Match(Encoding.ASCII.GetString(pdf.GetPageContent(1)), @"(\S+) 0 0 (\S+) \S+ \S+ cm").Groups.Cast<Group>().Select(g => g.Value).ToArray();
+            Assert.InRange(float.Parse(place[1], CultureInfo.InvariantCulture), 1, pdf.GetPageSize(1).Width);
             Assert.Equal(saveFileAfterScan, form.scanFileSave.StartsWith(Path.GetTempPath() + "ScanTemp"));
         }
 
@@ -90,6 +98,29 @@ namespace Tests
             JObject result = JObject.Parse(SelnoTraCommon.GetDataScanned(file));
             Assert.Equal((int)SCAN_RESULT.scScanComplete, result["code"].Value<int>());
             Assert.Equal("AQID", result["data"].Value<string>());
+        }
+
+        [Fact]
+        public void ReadFileToStringKeepsTheLineBreaks()
+        {
+            string file = Path.Combine(Ui.TempFolder(), "two.txt");
+            File.WriteAllText(file, "a\r\nb\n");
+            Assert.Equal("a" + Environment.NewLine + "b", SelnoTraCommon.ReadFileToString(file));
+        }
+
+        [Fact]
+        public void ABlankLineInALanguageFileKeepsTheEntriesAfterIt()
+        {
+            string file = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "/VNPT/SCANNER/CAs/tests_blank.lang";
+            File.WriteAllText(file, "TESTS_FIRST = 1\n\nTESTS_SECOND = 2\n");
+            try
+            {
+                Assert.Equal("2", new LanguageOption().GetLanguageDetail("tests_blank")["TESTS_SECOND"]);
+            }
+            finally
+            {
+                File.Delete(file);
+            }
         }
     }
 }

@@ -25,13 +25,13 @@ namespace Tests
             return folder;
         }
 
-        /// <summary>Writes count JPEG pages into a new folder and returns it.</summary>
-        public static string Pages(int count)
+        /// <summary>Writes count JPEG pages (width × 297 pixels) into a new folder and returns it.</summary>
+        public static string Pages(int count, int width = 210)
         {
             string folder = TempFolder();
             for (int i = 0; i < count; i++)
             {
-                using (Bitmap page = new Bitmap(210, 297))
+                using (Bitmap page = new Bitmap(width, 297))
                 using (Graphics g = Graphics.FromImage(page))
                 {
                     g.Clear(Color.White);

@@ -97,21 +97,24 @@ namespace SelnoTra
             Dictionary<string, string> dictionary = new Dictionary<string, string>();
             try
             {
-                StreamReader reader = new StreamReader(filename);
-                string str = "";
-                while ((str = reader.ReadLine()) != null)
+                using (StreamReader reader = new StreamReader(filename))
                 {
-                    // Lines are trimmed first, so an indented "#" still marks a comment.
-                    str = str.Trim();
-                    if (!str.StartsWith("#"))
+                    string str = "";
+                    while ((str = reader.ReadLine()) != null)
                     {
-                        // A value containing '=' keeps only the text up to its second '='. A line
-                        // with no '=' has no second element, so the indexing throws and reading
-                        // stops there.
-                        string[] strArray = str.Split(new char[] { '=' });
-                        // A repeated key makes Add throw, which also ends reading with the pairs
-                        // collected so far.
-                        dictionary.Add(strArray[0].Trim(), strArray[1].Trim());
+                        // Lines are trimmed first, so an indented "#" still marks a comment; blank
+                        // lines are skipped.
+                        str = str.Trim();
+                        if (str.Length > 0 && !str.StartsWith("#"))
+                        {
+                            // A value containing '=' keeps only the text up to its second '='. A line
+                            // with no '=' has no second element, so the indexing throws and reading
+                            // stops there.
+                            string[] strArray = str.Split(new char[] { '=' });
+                            // A repeated key makes Add throw, which also ends reading with the pairs
+                            // collected so far.
+                            dictionary.Add(strArray[0].Trim(), strArray[1].Trim());
+                        }
                     }
                 }
                 return dictionary;
@@ -136,18 +139,20 @@ namespace SelnoTra
                 // sees path-building failures. Pairs loaded before an error stay in LANGUAGE_DICT.
                 try
                 {
-                    StreamReader reader = new StreamReader(path);
-                    string str = "";
-                    while ((str = reader.ReadLine()) != null)
+                    using (StreamReader reader = new StreamReader(path))
                     {
-                        str = str.Trim();
-                        if (!str.StartsWith("#"))
+                        string str = "";
+                        while ((str = reader.ReadLine()) != null)
                         {
-                            string[] strArray = str.Split(new char[] { '=' });
-                            // Entries are added to the existing LANGUAGE_DICT without clearing it.
-                            // Loading a second language that shares keys throws at the first
-                            // shared key and keeps the old values.
-                            this.LANGUAGE_DICT.Add(strArray[0].Trim(), strArray[1].Trim());
+                            str = str.Trim();
+                            if (str.Length > 0 && !str.StartsWith("#"))
+                            {
+                                string[] strArray = str.Split(new char[] { '=' });
+                                // Entries are added to the existing LANGUAGE_DICT without clearing it.
+                                // Loading a second language that shares keys throws at the first
+                                // shared key and keeps the old values.
+                                this.LANGUAGE_DICT.Add(strArray[0].Trim(), strArray[1].Trim());
+                            }
                         }
                     }
                 }
@@ -174,29 +179,31 @@ namespace SelnoTra
                 {
                     try
                     {
-                        StreamReader reader = new StreamReader(str2);
-                        string str = "";
-                        // Only the first non-comment line of each file is examined. Both branches
-                        // below break, so the rest of the file is never read here.
-                        while ((str = reader.ReadLine()) != null)
+                        using (StreamReader reader = new StreamReader(str2))
                         {
-                            str = str.Trim();
-                            if (!str.StartsWith("#"))
+                            string str = "";
+                            // Only the first non-blank, non-comment line of each file is examined.
+                            // Both branches below break, so the rest of the file is never read here.
+                            while ((str = reader.ReadLine()) != null)
                             {
-                                string[] strArray = str.Split(new char[] { '=' });
-                                // That header line must have a key ending in "LANGUAGE",
-                                // case-insensitive, and a non-empty value. For example, "LANGUAGE
-                                // = English" lists "English". A blank first line fails the
-                                // empty-key test and skips the file.
-                                if ((string.IsNullOrEmpty(strArray[0].Trim()) || !strArray[0].Trim().ToUpper().EndsWith("LANGUAGE")) || string.IsNullOrEmpty(strArray[1].Trim()))
+                                str = str.Trim();
+                                if (str.Length > 0 && !str.StartsWith("#"))
                                 {
+                                    string[] strArray = str.Split(new char[] { '=' });
+                                    // That header line must have a key ending in "LANGUAGE",
+                                    // case-insensitive, and a non-empty value. For example, "LANGUAGE
+                                    // = English" lists "English". A line such as "= English" fails the
+                                    // empty-key test and skips the file.
+                                    if ((string.IsNullOrEmpty(strArray[0].Trim()) || !strArray[0].Trim().ToUpper().EndsWith("LANGUAGE")) || string.IsNullOrEmpty(strArray[1].Trim()))
+                                    {
+                                        break;
+                                    }
+                                    // Keys are display names and values are full file paths. A second
+                                    // file with the same display name throws on Add, and that file is
+                                    // skipped by the catch.
+                                    this.LANGUAGE_LIST.Add(strArray[1].Trim(), str2);
                                     break;
                                 }
-                                // Keys are display names and values are full file paths. A second
-                                // file with the same display name throws on Add, and that file is
-                                // skipped by the catch.
-                                this.LANGUAGE_LIST.Add(strArray[1].Trim(), str2);
-                                break;
                             }
                         }
                     }

@@ -302,8 +302,9 @@ namespace SelnoTra
             var ratio = 0f;
 
             // ScalePercent replaces the size ScaleToFit just set. Height × (800 / height) × 1.05
-            // gives 840 points for every page, whatever the pixel height, just under A4's 842.
-            ratio = 800f / jpg.Height;
+            // gives 840 points, whatever the pixel height, just under A4's 842; a page wider than
+            // that allows is scaled to the page width instead.
+            ratio = Math.Min(800f / jpg.Height, width / 1.05f / jpg.Width);
 
             jpg.ScalePercent(ratio * 105);
             jpg.Alignment = Element.ALIGN_CENTER;
@@ -326,8 +327,12 @@ namespace SelnoTra
         {
             if (e.Image != null)
             {
-                // A clone goes into the PDF because the event's image is disposed right after.
-                addOneImage((Bitmap)e.Image.Clone());
+                // A clone goes into the PDF because the event's image is disposed right after; the
+                // PDF keeps its own copy, so the clone is disposed too.
+                using (Bitmap page = (Bitmap)e.Image.Clone())
+                {
+                    addOneImage(page);
+                }
                 // Counts only non-null images; ContinueScaning prompts only when this is above
                 // zero.
                 nrOfScans++;

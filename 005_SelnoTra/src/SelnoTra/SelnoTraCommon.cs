@@ -13,7 +13,7 @@ namespace SelnoTra
     {
 
         static string pathPackage = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\Aintern\SmartSignPro\";
-        static string pathLog = Path.Combine(pathPackage, DateTime.Now.ToString("dd-MM-yyyy") + ".Log.txt");
+        static string pathLog { get { return Path.Combine(pathPackage, DateTime.Now.ToString("dd-MM-yyyy") + ".Log.txt"); } }
 
         public static string ReadFileToString(string filePath)
         {
@@ -41,9 +41,13 @@ namespace SelnoTra
                             string sLine;
                             while ((sLine = sr.ReadLine()) != null)
                             {
-                                // ReadLine strips line breaks and they are not added back, so
-                                // "a\r\nb" comes back as "ab".
+                                // ReadLine strips line breaks; a break is put back between lines, so
+                                // "a\r\nb\n" comes back as "a" + NewLine + "b".
                                 sb.Append(sLine);
+                                if (sr.Peek() >= 0)
+                                {
+                                    sb.AppendLine();
+                                }
                             }
                             return sb.ToString();
                         }
@@ -70,10 +74,9 @@ namespace SelnoTra
             }
             catch (Exception ex)
             {
-                // Logging must never throw to its caller, so its own failures only go to the
-                // console.
+                // Logging must never throw to its caller nor wait on it, so its own failures only
+                // go to the console.
                 Console.WriteLine(ex.Message);
-                Console.ReadKey();
             }
         }
 

@@ -99,6 +99,24 @@ namespace Tests
         }
 
         [Fact]
+        public void AFailedCopyKeepsThePendingUpdate()
+        {
+            string install = Ui.TempFolder();
+            File.WriteAllText(install + "/note.txt", "old");
+            Directory.SetCurrentDirectory(install);
+            Registry.CurrentUser.CreateSubKey(RegistryKey).SetValue("Folder", install);
+            Directory.CreateDirectory(TmpFolder);
+            File.WriteAllText(TmpFolder + "/note.txt", "new");
+
+            using (new FileStream(install + "/note.txt", FileMode.Open, FileAccess.Read, FileShare.Read))
+            {
+                Main("en"); // the open file cannot be overwritten
+            }
+
+            Assert.Equal("new", File.ReadAllText(TmpFolder + "/note.txt"));
+        }
+
+        [Fact]
         public void WithoutInstallFolderNothingIsCopiedAndTheSetupIsWritten()
         {
             Directory.CreateDirectory(TmpFolder);

@@ -144,8 +144,10 @@ namespace EnvironmentConfig
                     {
                         AppConfig.LOG("Config", ex.Message);
                     }
-                    Copy(pathTmpFolder, exeFolder);
-                    Directory.Delete(pathTmpFolder, true);
+                    if (Copy(pathTmpFolder, exeFolder))
+                    {
+                        Directory.Delete(pathTmpFolder, true);
+                    }
                 }
                 PluginConfig.AppConfig.Config();
                 string current = Directory.GetCurrentDirectory();
@@ -179,8 +181,9 @@ namespace EnvironmentConfig
                 Console.WriteLine(ex.Message);
             }
         }
-        static void Copy(string sourceDir, string targetDir)
+        static bool Copy(string sourceDir, string targetDir)
         {
+            bool copied = true;
             foreach (var file in Directory.GetFiles(sourceDir))
             {
                 try
@@ -190,8 +193,10 @@ namespace EnvironmentConfig
                 catch (Exception ex)
                 {
                     AppConfig.LOG("Config", ex.Message);
+                    copied = false;
                 }
             }
+            return copied;
         }
 
         static String GetExeFolder()
@@ -251,17 +256,16 @@ namespace EnvironmentConfig
 
         static void KillProcess(Process[] pname)
         {
-            try
+            foreach (Process process in pname)
             {
-
-                foreach (Process process in pname)
+                try
                 {
                     process.Kill();
                 }
-            }
-            catch (Exception ex)
-            {
+                catch (Exception ex)
+                {
 
+                }
             }
         }
     }

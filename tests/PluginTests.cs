@@ -205,6 +205,8 @@ namespace Tests
             string result = null;
             Ui.Run(() => result = signer.ChooseFile(), "type:" + file, "Open");
             Assert.Equal(B64(Encoding.UTF8.GetBytes("chosen")), JObject.Parse(result)["data"]["baseData"].Value<string>());
+            Ui.Run(() => result = signer.ChooseFile(), "Cancel");
+            Assert.Equal(JTokenType.Null, JObject.Parse(result)["data"].Type);
         }
 
         [Fact]

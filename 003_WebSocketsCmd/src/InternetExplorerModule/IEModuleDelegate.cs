@@ -190,6 +190,8 @@ namespace InternetExplorerModule
                 _object = value;
                 if (_object != null)
                 {
+                    // Taken out first, so setting an object again does not subscribe it twice.
+                    this.RemoveEventHandler(new PluginDelegate(_object_EventCallback), EventCondition.FireToNoSubscriber);
                     this.AddEventHandler(new PluginDelegate(_object_EventCallback), EventCondition.FireToNoSubscriber);
                 }
                 else
@@ -204,14 +206,14 @@ namespace InternetExplorerModule
         {
             object copy_object;
             Type type;
-            // Returns early when no script object is set, so a stale callback does nothing.
-            if (_object == null)
-            {
-                return;
-            }
             lock (sync)
             {
                 copy_object = _object;
+            }
+            // Returns early when no script object is set, so a stale callback does nothing.
+            if (copy_object == null)
+            {
+                return;
             }
             type = copy_object.GetType();
             try

@@ -54,9 +54,9 @@ namespace InternetExplorerModule
 
         public void Handle(string text)
         {
+            string callback = null;
             try
             {
-                string callback = null;
                 string resultval = "";
                 string domain = null;
                 JObject content = null;
@@ -69,7 +69,7 @@ namespace InternetExplorerModule
                     service_name = content["serviceName"].Value<int>(); //Loai service
                     parameter = content["parameter"].Value<JArray>(); //parameter mac dinh cho cac service
                     callback = content["callBack"].Value<string>();
-                    if (text.Contains("domain"))
+                    if (content["domain"] != null)
                     {
                         domain = content["domain"].Value<string>();
                         ConnectionDetails.domainConnect = domain;
@@ -238,6 +238,15 @@ namespace InternetExplorerModule
             catch (Exception ex)
             {
                 Utils.LOG("RESULT: ", ex.Message);
+                // A service that failed still answers, so the page's callback is not left waiting.
+                try
+                {
+                    Send(DocumentSigner.CreateJsonResult(-1, "", "Request failed") + "|" + callback);
+                }
+                catch (Exception sendEx)
+                {
+                    Utils.LOG(this.GetType().ToString(), sendEx.Message);
+                }
             }
         }
     }

@@ -343,9 +343,9 @@ namespace WebSocketsCmd.Server
         public string SinArrDataAdvanced(JArray jArray)
         {
             string hex;
+            List<string> retData = new List<string>();
             try
             {
-                List<string> retData = new List<string>();
                 List<string> data = JArrayToArray(jArray);
                 SignerParameters signerParameters = new SignerParameters();
                 signerParameters.jsArr = data[0];
@@ -505,11 +505,11 @@ namespace WebSocketsCmd.Server
             {
                 Utils.LOG(LookupString(21448), ex.Message);
             }
-            List<string> err = new List<string>();
+            // The documents signed before the failure are kept, followed by the error.
             string errHex;
             errHex = BuildSignResult(3, null, "");
-            err.Add(errHex);
-            return JsonConvert.SerializeObject(err);
+            retData.Add(errHex);
+            return JsonConvert.SerializeObject(retData);
         }
 
         public static string Base64Encode(byte[] plainText)
@@ -533,30 +533,41 @@ namespace WebSocketsCmd.Server
 
         public string ChooseFile()
         {
-            string result = "";
+            // A cancelled dialog or a file that cannot be read answers {"data":null}.
+            string result = "null";
             try
             {
                 OpenFileDialog openFileDialog1 = new OpenFileDialog();
                 openFileDialog1.FilterIndex = 1;
-                openFileDialog1.Multiselect = true;
+                openFileDialog1.Multiselect = false;
                 var threads = new List<Thread>();
                 var t = new Thread(delegate (object param)
                 {
-                    var form = new Form { TopMost = true, WindowState = FormWindowState.Minimized };
-                    DialogResult res = openFileDialog1.ShowDialog(form);
-                    if (DialogResult.OK == res)
+                    try
                     {
-                        var fileContents = PrivoRio.Common.FileUtils.ReadFileToByte(openFileDialog1.FileName);
+                        using (var form = new Form { TopMost = true, WindowState = FormWindowState.Minimized })
+                        {
+                            DialogResult res = openFileDialog1.ShowDialog(form);
+                            if (DialogResult.OK == res)
+                            {
+                                var fileContents = PrivoRio.Common.FileUtils.ReadFileToByte(openFileDialog1.FileName);
 
-                        string base64Data = Convert.ToBase64String(fileContents);
-                        string fileName = openFileDialog1.FileName.Replace("\\", "\\\\");
-                        result = string.Format("{{\"filename\": \"{0}\", \"baseData\": \"{1}\"}}", fileName, base64Data);
+                                string base64Data = Convert.ToBase64String(fileContents);
+                                string fileName = openFileDialog1.FileName.Replace("\\", "\\\\");
+                                result = string.Format("{{\"filename\": \"{0}\", \"baseData\": \"{1}\"}}", fileName, base64Data);
+                            }
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        Utils.LOG(LookupString(21498), ex.Message);
                     }
                 });
                 t.SetApartmentState(ApartmentState.STA);
                 t.Start();
                 threads.Add(t);
                 foreach (var tt in threads) tt.Join();
+                openFileDialog1.Dispose();
             }
             catch (Exception e)
             {

@@ -102,50 +102,50 @@ namespace InternetExplorerModule
                 PrivoRio.Signatures.CertificateHandle handle = new PrivoRio.Signatures.CertificateHandle();
                 Utils.LOG(this.GetType().ToString(), service_name.ToString());
                 DocumentScanner.Scanner scanner = new DocumentScanner.Scanner();
-                switch (service_name)
+                switch ((functionId)service_name)
                 {
-                    case 0:
+                    case functionId.GetCertInfo:
                         resultval = signer.GetCertInfo(parameter);
                         break;
-                    case 1:
+                    case functionId.SignXML:
                         resultval = signer.SignXML(parameter);
                         break;
-                    case 2:
+                    case functionId.SignPDF:
                         resultval = signer.SignPDF(parameter);
                         break;
-                    case 3:
+                    case functionId.SignOFFICE:
                         resultval = signer.SignOffice(parameter);
                         break;
-                    case 4:
+                    case functionId.SignCMS:
                         resultval = signer.SignCMS(parameter);
                         break;
-                    case 5:
+                    case functionId.ChooseFile:
                         resultval = signer.ChooseFile();
                         break;
-                    case 6:
+                    case functionId.SetLicenseKey:
                         resultval = signer.SetLicenseKey(parameter);
                         break;
-                    case 7:
+                    case functionId.CheckPlugin:
                         Utils.LOG(this.GetType().ToString(), "Not implemented yet");
                         resultval = "-1";
                         break;
-                    case 8:
+                    case functionId.signArrData:
                         resultval = signer.SinArrData(parameter);
                         break;
-                    case 9:
+                    case functionId.signHash:
                         resultval = signer.SignHash(parameter);
                         break;
-                    case 10:
+                    case functionId.signArrDataAdvanced:
                         resultval = signer.SinArrDataAdvanced(parameter);
                         break;
-                    case 11:
+                    case functionId.getVersion:
                         Utils.LOG(this.GetType().ToString(), "Get version: " + Main.VERSION);
                         resultval = Main.VERSION;
                         break;
-                    case 12:
+                    case functionId.SignPDFMultiplePages:
                         resultval = signer.SignPDFMutilplePages(parameter);
                         break;
-                    case 13:
+                    case functionId.checkPluginAdvanced:
                         resultval = signer.SignMessage(parameter);
                         if (resultval == null)
                         {
@@ -155,70 +155,70 @@ namespace InternetExplorerModule
                         resultval = "signMessage|" + resultval;
                         Utils.LOG(this.GetType().ToString(), "Not implemented yet");
                         break;
-                    case 14:
+                    case functionId.ValidateCertificate:
                         resultval = signer.ValidateCertificate(parameter).ToString();
                         break;
-                    case 15:
+                    case functionId.ValidateCertificateBase64:
                         resultval = signer.ValidateCertificateBase64(parameter).ToString();
                         break;
-                    case 16:
+                    case functionId.CheckValidTime:
                         resultval = signer.CheckValidTime(parameter).ToString();
                         break;
-                    case 17:
+                    case functionId.CheckValidTimeBase64:
                         resultval = signer.CheckValidTimeBase64(parameter).ToString();
                         break;
-                    case 18:
+                    case functionId.CheckOCSP:
                         resultval = signer.CheckOCSP(parameter).ToString();
                         break;
-                    case 19:
+                    case functionId.CheckOCSPBase64:
                         resultval = signer.CheckOCSPBase64(parameter).ToString();
                         break;
-                    case 21:
+                    case functionId.CheckCRL:
                         resultval = signer.CheckCRL(parameter).ToString();
                         break;
-                    case 22:
+                    case functionId.CheckCRLBase64:
                         resultval = signer.CheckCRLBase64(parameter).ToString();
                         break;
-                    case 20:
+                    case functionId.ShowCertificateViewer:
                         resultval = signer.ShowCertificateViewer(parameter).ToString();
                         break;
-                    case 23:
+                    case functionId.SetLanguage:
                         resultval = signer.SetLanguage(parameter);
                         break;
                     // file handle
-                    case 24:
+                    case functionId.Scan:
                         resultval = new ScanProcessing().Scan(parameter);
                         break;
-                    case 33:
+                    case functionId.GetDataScanned:
                         resultval = new ScanProcessing().GetDataScanned(parameter);
                         break;
-                    case 25:
+                    case functionId.OpenDocument:
                         resultval = scanner.OpenDocument(parameter);
                         break;
-                    case 27:
+                    case functionId.HandleFile:
                         resultval = scanner.HandleFile(DocumentSigner.IgnoreListFiles);
                         break;
-                    case 30:
+                    case functionId.GetAllFiles:
                         scanner = new DocumentScanner.Scanner();
                         resultval = scanner.GetAllFiles(parameter);
                         break;
-                    case 31:
+                    case functionId.GetFilePreview:
                         scanner = new DocumentScanner.Scanner();
                         resultval = scanner.GetFilePreview(parameter);
                         break;
-                    case 34:
+                    case functionId.CheckToken:
                         resultval = signer.CheckToken().ToString();
                         break;
-                    case 35:
+                    case functionId.SetGetCertFromUsbToken:
                         resultval = signer.SetGetCertFromUsbToken(parameter);
                         break;
-                    case 36:
+                    case functionId.SetGetCertByPkcs11:
                         resultval = signer.SetGetCertByPkcs11(parameter);
                         break;
-                    case 37:
+                    case functionId.SetShowCertListDialog:
                         resultval = signer.SetShowCertListDialog(parameter);
                         break;
-                    case 38:
+                    case functionId.ConvertOfficeToPdf:
                         resultval = signer.ConvertOfficeToPdf(parameter);
                         break;
                 }

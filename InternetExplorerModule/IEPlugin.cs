@@ -18,10 +18,7 @@ namespace InternetExplorerModule
         public static string domainConnect;
         public static string domainWithoutHttp;
     }
-}
 
-namespace InternetExplorerModule
-{
     /// <summary>
     /// Internet Explorer plug-in that receives JSON requests, dispatches them to
     /// the signing, certificate, scanning and file services, and reports the
@@ -199,11 +196,9 @@ namespace InternetExplorerModule
                         resultval = scanner.HandleFile(DocumentSigner.IgnoreListFiles);
                         break;
                     case functionId.GetAllFiles:
-                        scanner = new DocumentScanner.Scanner();
                         resultval = scanner.GetAllFiles(parameter);
                         break;
                     case functionId.GetFilePreview:
-                        scanner = new DocumentScanner.Scanner();
                         resultval = scanner.GetFilePreview(parameter);
                         break;
                     case functionId.CheckToken:
@@ -232,7 +227,6 @@ namespace InternetExplorerModule
                     {
                         Utils.LOG(this.GetType().ToString(), ex.Message);
                     }
-                    resultval = "";
                 }
             }
             catch (Exception ex)

@@ -29,22 +29,18 @@ namespace InternetExplorerModule
         /// </summary>
         public event PluginDelegate PluginEvent
         {
-            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
             add { AddEventHandler(value, EventCondition.FireToNoSubscriber); }
-            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
             remove { RemoveEventHandler(value, EventCondition.FireToNoSubscriber); }
         }
 
         #endregion
 
         #region constructors
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public IEModuleDelegate()
         {
             valuetoFired = null;
         }
 
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public IEModuleDelegate(IEModuleDelegate other)
         {
             if (other == null)
@@ -80,7 +76,6 @@ namespace InternetExplorerModule
             return temp;
         }
 
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public void AddEventHandler(PluginDelegate handlerObj, EventCondition condition)
         {
             // Reads the last sent value under the lock and hands it to the overload. That lets
@@ -99,7 +94,6 @@ namespace InternetExplorerModule
             AddEventHandler(handlerObj, condition, valuetoFiredCopy);
         }
 
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public void RemoveEventHandler(PluginDelegate handlerObj, EventCondition condition)
         {
             string valuetoFiredCopy;
@@ -149,7 +143,6 @@ namespace InternetExplorerModule
             }
         }
 
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public void RemoveEventHandler(PluginDelegate handler, EventCondition condition, string valueToFire)
         {
             // Fires before unsubscribing, so the handler being removed still receives this value.
@@ -182,9 +175,7 @@ namespace InternetExplorerModule
         /// </summary>
         public object ScriptCallbackObject
         {
-            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
             get { return _object; }
-            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
             set
             {
                 _object = value;
@@ -201,7 +192,6 @@ namespace InternetExplorerModule
             }
         }
 
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         void _object_EventCallback(string time)
         {
             object copy_object;
@@ -241,7 +231,6 @@ namespace InternetExplorerModule
         /// under the lock. The handlers are then called outside the lock. Delegates are immutable,
         /// so adds or removes made during the callbacks do not change the snapshot being invoked.
         /// </summary>
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public void TriggerEvent(string time)
         {
             PluginDelegate target;

@@ -12,7 +12,6 @@ namespace InternetExplorerModule
 {
     public class ScanProcessing
     {
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public string Scan(JArray jArray)
         {
             string options = null;
@@ -75,7 +74,6 @@ namespace InternetExplorerModule
                 return SelnoTra.SelnoTraCommon.GetResult(SelnoTra.SCAN_RESULT.SCAN_RESULT_ERROR, null, "Data", "Plugin exception");
             }
         }
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public string GetDataScanned(JArray jArray)
         {
             string options = null;

@@ -3,7 +3,6 @@ namespace SelnoTra
     using System;
     using System.IO;
     using System.Collections.Generic;
-    using System.Runtime.CompilerServices;
     using System.Text;
 
     public class LanguageOption
@@ -74,7 +73,6 @@ namespace SelnoTra
         public const string FORM_SCAN_TWO_FACE = "FORM_SCAN_TWO_FACE";
         public const string FORM_SCAN_UI = "FORM_SCAN_UI";
         public const string SCAN_NOTIFY_CONTINUEOUS = "SCAN_NOTIFY_CONTINUEOUS";
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public LanguageOption()
         {
             // Fields are set before the loaders run because each loader writes into them rather
@@ -89,7 +87,6 @@ namespace SelnoTra
             this.GetLanguageDetail(this.CURRENT_LANGUAGE);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public Dictionary<string, string> GetLanguageOption(string filename)
         {
             // The dictionary is created outside the try so that a read failure still returns
@@ -127,7 +124,6 @@ namespace SelnoTra
             }
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public Dictionary<string, string> GetLanguageDetail(string name)
         {
             try
@@ -168,7 +164,6 @@ namespace SelnoTra
             return this.LANGUAGE_DICT;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public Dictionary<string, string> GetLanguage()
         {
             try
@@ -218,7 +213,6 @@ namespace SelnoTra
             return this.LANGUAGE_LIST;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public string GetCurrent()
         {
             try
@@ -241,7 +235,6 @@ namespace SelnoTra
             return this.CURRENT_LANGUAGE;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public bool SetDefault(string languageDefault)
         {
             string path = Path.Combine(LanguageOption.languageFolder, "Current.txt");
@@ -249,7 +242,6 @@ namespace SelnoTra
             // change takes effect when a new LanguageOption is constructed.
             return SelnoTraCommon.WriteFileFromByte(Encoding.UTF8.GetBytes(languageDefault), path);
         }
-        [MethodImpl(MethodImplOptions.NoInlining)]
         static LanguageOption()
         {
             // This is a per-user folder under the roaming application data path. The trailing

@@ -1,6 +1,5 @@
 using System;
 using System.Runtime.InteropServices;
-using System.Threading;
 
 namespace InternetExplorerModule
 {
@@ -82,14 +81,9 @@ namespace InternetExplorerModule
             // FireToCurrentSubscriber give a new subscriber the most recent value, which is null
             // before any TriggerEvent.
             string valuetoFiredCopy;
-            Monitor.Enter(sync);
-            try
+            lock (sync)
             {
                 valuetoFiredCopy = valuetoFired;
-            }
-            finally
-            {
-                Monitor.Exit(sync);
             }
             AddEventHandler(handlerObj, condition, valuetoFiredCopy);
         }
@@ -97,14 +91,9 @@ namespace InternetExplorerModule
         public void RemoveEventHandler(PluginDelegate handlerObj, EventCondition condition)
         {
             string valuetoFiredCopy;
-            Monitor.Enter(sync);
-            try
+            lock (sync)
             {
                 valuetoFiredCopy = valuetoFired;
-            }
-            finally
-            {
-                Monitor.Exit(sync);
             }
             RemoveEventHandler(handlerObj, condition, valuetoFiredCopy);
         }
@@ -113,8 +102,7 @@ namespace InternetExplorerModule
 
         public void AddEventHandler(PluginDelegate handler, EventCondition condition, string valueToFire)
         {
-            Monitor.Enter(sync);
-            try
+            lock (sync)
             {
                 if (handlerList != null)
                 {
@@ -126,10 +114,6 @@ namespace InternetExplorerModule
                 {
                     handlerList = handler;
                 }
-            }
-            finally
-            {
-                Monitor.Exit(sync);
             }
             // The handler runs after the lock is released. A null handler with
             // FireToCurrentSubscriber throws a NullReferenceException here.
@@ -154,15 +138,10 @@ namespace InternetExplorerModule
             {
                 handler(valueToFire);
             }
-            Monitor.Enter(sync);
-            try
+            lock (sync)
             {
                 if (handlerList != null)
                     handlerList = (PluginDelegate)System.Delegate.Remove(handlerList, handler);
-            }
-            finally
-            {
-                Monitor.Exit(sync);
             }
         }
         #endregion
@@ -192,7 +171,7 @@ namespace InternetExplorerModule
             }
         }
 
-        void _object_EventCallback(string time)
+        void _object_EventCallback(string text)
         {
             object copy_object;
             Type type;
@@ -211,7 +190,7 @@ namespace InternetExplorerModule
                 // An empty member name invokes the object's default member. For a script function
                 // object, that calls the function itself with the value.
                 type.InvokeMember("", System.Reflection.BindingFlags.Default
-                                    | System.Reflection.BindingFlags.InvokeMethod, null, copy_object, new object[] { time });
+                                    | System.Reflection.BindingFlags.InvokeMethod, null, copy_object, new object[] { text });
             }
             catch (Exception)
             {
@@ -231,22 +210,17 @@ namespace InternetExplorerModule
         /// under the lock. The handlers are then called outside the lock. Delegates are immutable,
         /// so adds or removes made during the callbacks do not change the snapshot being invoked.
         /// </summary>
-        public void TriggerEvent(string time)
+        public void TriggerEvent(string text)
         {
             PluginDelegate target;
-            Monitor.Enter(sync);
-            try
+            lock (sync)
             {
                 target = handlerList;
-                valuetoFired = time;
-            }
-            finally
-            {
-                Monitor.Exit(sync);
+                valuetoFired = text;
             }
             if (target != null)
             {
-                target(time);
+                target(text);
             }
         }
         #endregion

@@ -39,7 +39,6 @@ namespace InternetExplorerModule
                     ProcessManager.SetProcessAlwaysTop(process);
                 }).Start();
                 SelnoTra.MainForm form = null;
-                List<Thread> threadList = new List<Thread>();
                 var oThread = new Thread(new ParameterizedThreadStart((oParam) =>
                 {
                     form = new SelnoTra.MainForm();
@@ -57,14 +56,12 @@ namespace InternetExplorerModule
                 // and shown on its own STA thread rather than the caller's.
                 oThread.SetApartmentState(ApartmentState.STA);
                 oThread.Start();
-                threadList.Add(oThread);
 
                 // Blocks until the dialog closes, so scResult and scanFileSave are read only after
                 // the user finishes.
-                foreach (Thread tthread in threadList)
-                    tthread.Join();
+                oThread.Join();
                 SelnoTra.SCAN_RESULT scResult = form.scResult;
-                string scanFileSave = (string)form.scanFileSave;
+                string scanFileSave = form.scanFileSave;
                 form.Dispose();
                 return SelnoTra.SelnoTraCommon.GetResult(scResult, null, "Data", scanFileSave);
             }

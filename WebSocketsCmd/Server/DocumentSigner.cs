@@ -540,7 +540,6 @@ namespace WebSocketsCmd.Server
                 OpenFileDialog openFileDialog1 = new OpenFileDialog();
                 openFileDialog1.FilterIndex = 1;
                 openFileDialog1.Multiselect = false;
-                var threads = new List<Thread>();
                 var t = new Thread(delegate (object param)
                 {
                     try
@@ -565,8 +564,7 @@ namespace WebSocketsCmd.Server
                 });
                 t.SetApartmentState(ApartmentState.STA);
                 t.Start();
-                threads.Add(t);
-                foreach (var tt in threads) tt.Join();
+                t.Join();
                 openFileDialog1.Dispose();
             }
             catch (Exception e)

@@ -127,20 +127,20 @@ namespace InternetExplorerModule
                         resultval = "-1";
                         break;
                     case functionId.signArrData:
-                        resultval = signer.SinArrData(parameter);
+                        resultval = signer.SignArrData(parameter);
                         break;
                     case functionId.signHash:
                         resultval = signer.SignHash(parameter);
                         break;
                     case functionId.signArrDataAdvanced:
-                        resultval = signer.SinArrDataAdvanced(parameter);
+                        resultval = signer.SignArrDataAdvanced(parameter);
                         break;
                     case functionId.getVersion:
                         Utils.LOG(this.GetType().ToString(), "Get version: " + Main.VERSION);
                         resultval = Main.VERSION;
                         break;
                     case functionId.SignPDFMultiplePages:
-                        resultval = signer.SignPDFMutilplePages(parameter);
+                        resultval = signer.SignPDFMultiplePages(parameter);
                         break;
                     case functionId.checkPluginAdvanced:
                         resultval = signer.SignMessage(parameter);

@@ -80,7 +80,7 @@ namespace Tests
             Assert.True(Xml.Verify(Signed(signer.SignXML(new JArray(B64(Encoding.UTF8.GetBytes("<a>1</a>")), "{\"CertificateSerial\":\"" + serial + "\"}")))));
             string pdfSigner = "{\"CertificateSerial\":\"" + serial + "\",\"page\":1,\"llx\":10,\"lly\":10,\"urx\":200,\"ury\":60}";
             DocumentSignatureTests.VerifiedSignature(Signed(signer.SignPDF(new JArray(B64(DocumentSignatureTests.TwoPagePdf()), pdfSigner))));
-            DocumentSignatureTests.VerifiedSignature(Signed(signer.SignPDFMutilplePages(new JArray(B64(DocumentSignatureTests.TwoPagePdf()), pdfSigner))));
+            DocumentSignatureTests.VerifiedSignature(Signed(signer.SignPDFMultiplePages(new JArray(B64(DocumentSignatureTests.TwoPagePdf()), pdfSigner))));
 
             using (Package office = Package.Open(new MemoryStream(Signed(signer.SignOffice(new JArray(B64(DocumentSignatureTests.Docx())))))))
             {
@@ -103,7 +103,7 @@ namespace Tests
         {
             string serial = pki.Alice.SerialNumber;
             string pdf = B64(DocumentSignatureTests.TwoPagePdf());
-            JArray results = JArray.Parse(signer.SinArrData(new JArray(JsonConvert.SerializeObject(new[] { pdf, pdf }), "21270", serial)));
+            JArray results = JArray.Parse(signer.SignArrData(new JArray(JsonConvert.SerializeObject(new[] { pdf, pdf }), "21270", serial)));
             Assert.Equal(2, results.Count);
             foreach (JToken result in results)
             {
@@ -112,14 +112,14 @@ namespace Tests
 
             string xml = JsonConvert.SerializeObject(new ObjData { data = B64(Encoding.UTF8.GetBytes("<a>1</a>")), type = "21300" });
             string data = JsonConvert.SerializeObject(new ObjData { data = B64(new byte[] { 1, 2, 3 }), type = "21280" });
-            JArray advanced = JArray.Parse(signer.SinArrDataAdvanced(new JArray(JsonConvert.SerializeObject(new[] { xml, data }), serial, "false")));
+            JArray advanced = JArray.Parse(signer.SignArrDataAdvanced(new JArray(JsonConvert.SerializeObject(new[] { xml, data }), serial, "false")));
             Assert.True(Xml.Verify(Signed(advanced[0].Value<string>())));
             SignedCms cms = new SignedCms();
             cms.Decode(Signed(advanced[1].Value<string>()));
             cms.CheckSignature(true);
             Assert.Equal(serial, JObject.Parse(advanced[1].Value<string>())["serial"].Value<string>());
 
-            string unknown = JArray.Parse(signer.SinArrDataAdvanced(new JArray(JsonConvert.SerializeObject(new[] { xml }), "DEAD", "false")))[0].Value<string>();
+            string unknown = JArray.Parse(signer.SignArrDataAdvanced(new JArray(JsonConvert.SerializeObject(new[] { xml }), "DEAD", "false")))[0].Value<string>();
             Assert.Equal(2, JObject.Parse(unknown)["code"].Value<int>());
         }
 

@@ -231,7 +231,7 @@ namespace WebSocketsCmd.Server
             return this.BuildSignResult(result, byteSigned);
         }
 
-        public string SignPDFMutilplePages(JArray jArray)
+        public string SignPDFMultiplePages(JArray jArray)
         {
             byte[] byteSigned = null;
             int result = 3;
@@ -257,7 +257,7 @@ namespace WebSocketsCmd.Server
             return this.BuildSignResult(result, byteSigned);
         }
 
-        public string SinArrData(JArray jArray)
+        public string SignArrData(JArray jArray)
         {
             List<string> retData = new List<string>();
             List<string> data = JArrayToArray(jArray);
@@ -340,7 +340,7 @@ namespace WebSocketsCmd.Server
             return JsonConvert.SerializeObject(retData);
         }
 
-        public string SinArrDataAdvanced(JArray jArray)
+        public string SignArrDataAdvanced(JArray jArray)
         {
             string hex;
             List<string> retData = new List<string>();

@@ -265,11 +265,11 @@ namespace WebSocketsCmd.Server
             signerParameters.jsArr = data[0];
             signerParameters.type = data[1];
             signerParameters.serial = data[2];
-            CertificateHandle hashToken = new CertificateHandle();
-            X509Certificate2 certificate = hashToken.GetCertificate(signerParameters.serial);
+            CertificateHandle certificateHandle = new CertificateHandle();
+            X509Certificate2 certificate = certificateHandle.GetCertificate(signerParameters.serial);
             if (data.Count > 3 && data[3].Equals("true"))
             {
-                hashToken.ClearPINCache(certificate);
+                certificateHandle.ClearPINCache(certificate);
             }
 
             List<string> jsArr = JArrayToArray(JsonConvert.DeserializeObject<JArray>(signerParameters.jsArr));
@@ -342,7 +342,7 @@ namespace WebSocketsCmd.Server
 
         public string SignArrDataAdvanced(JArray jArray)
         {
-            string hex;
+            string signResult;
             List<string> retData = new List<string>();
             try
             {
@@ -355,19 +355,19 @@ namespace WebSocketsCmd.Server
                 {                       
                     messages = new List<string>(signerParameters.serial.Split(','));
                 }
-                CertificateHandle hashToken = new CertificateHandle();
+                CertificateHandle certificateHandle = new CertificateHandle();
                 X509Certificate2 certificate;
                 int result = 0;
                 if (data.Count > 3 && data[3].Equals("True"))
                 {
-                    certificate = hashToken.GetCertificate(messages, out result, LANGUAGE);
+                    certificate = certificateHandle.GetCertificate(messages, out result, LANGUAGE);
                 } else {
                     if (messages != null)
                     {
-                        certificate = hashToken.GetCertificate(messages[0], ref result, LANGUAGE, GetCertOnlyFromToken, GetCertByPkcs11);
+                        certificate = certificateHandle.GetCertificate(messages[0], ref result, LANGUAGE, GetCertOnlyFromToken, GetCertByPkcs11);
                     } else
                     {
-                        certificate = hashToken.LoadCertificateFromWindowsStore(out result, LANGUAGE, GetCertOnlyFromToken, GetCertByPkcs11);
+                        certificate = certificateHandle.LoadCertificateFromWindowsStore(out result, LANGUAGE, GetCertOnlyFromToken, GetCertByPkcs11);
                     }
                 }
                 if (certificate == null)
@@ -387,7 +387,7 @@ namespace WebSocketsCmd.Server
                 
                 if (data.Count > 2 && data[2].Equals("true"))
                 {
-                    hashToken.ClearPINCache(certificate);
+                    certificateHandle.ClearPINCache(certificate);
                 }
 
                 List<string> jsArr = JArrayToArray(JsonConvert.DeserializeObject<JArray>(signerParameters.jsArr));
@@ -413,7 +413,7 @@ namespace WebSocketsCmd.Server
                         try
                         {
                             Pdf pdf = new Pdf(Convert.FromBase64String(objData.data));
-                            X509Certificate2 certificatePdf = hashToken.GetCertificate(certificate.GetSerialNumberString());
+                            X509Certificate2 certificatePdf = certificateHandle.GetCertificate(certificate.GetSerialNumberString());
                             serial = certificatePdf.GetSerialNumberString();
                             result = pdf.Sign(out byteSigned, certificatePdf, pdfSigner);
 
@@ -422,8 +422,8 @@ namespace WebSocketsCmd.Server
                         {
                             Utils.LOG(LookupString(21174), ex.Message);
                         }
-                        hex = BuildSignResult(result, byteSigned, objData.type, serial);
-                        retData.Add(hex);
+                        signResult = BuildSignResult(result, byteSigned, objData.type, serial);
+                        retData.Add(signResult);
                         index = result;
                     } else if (objData.type.Equals(LookupString(21300)))
                     {
@@ -434,39 +434,39 @@ namespace WebSocketsCmd.Server
                             xmlSigner = JsonConvert.DeserializeObject<XmlSigner>(objData.sigOptions);
                         }
                         byte[] outSigned;
-                        X509Certificate2 certificateXml = hashToken.GetCertificate(certificate.GetSerialNumberString());
+                        X509Certificate2 certificateXml = certificateHandle.GetCertificate(certificate.GetSerialNumberString());
                         result = xml.Sign(out outSigned, certificateXml, xmlSigner);
-                        hex = BuildSignResult(result, outSigned, objData.type, certificateXml.GetSerialNumberString());
-                        retData.Add(hex);
+                        signResult = BuildSignResult(result, outSigned, objData.type, certificateXml.GetSerialNumberString());
+                        retData.Add(signResult);
                         index = result;
                     } else if (objData.type.Equals(LookupString(21310)) || objData.type.Equals(LookupString(21322)) || objData.type.Equals(LookupString(21334)))
                     {
                         Office office = new Office(Convert.FromBase64String(objData.data));
                         byte[] outSigned;
-                        X509Certificate2 certificateXml = hashToken.GetCertificate(certificate.GetSerialNumberString());
+                        X509Certificate2 certificateOffice = certificateHandle.GetCertificate(certificate.GetSerialNumberString());
 
-                        result = office.Sign(out outSigned, certificateXml);
-                        hex = BuildSignResult(result, outSigned, objData.type, certificateXml.GetSerialNumberString());
-                        retData.Add(hex);
+                        result = office.Sign(out outSigned, certificateOffice);
+                        signResult = BuildSignResult(result, outSigned, objData.type, certificateOffice.GetSerialNumberString());
+                        retData.Add(signResult);
                         index = result;
                     } else if (objData.type.Equals(LookupString(21280)) || objData.type.Equals(LookupString(21290)))
                     {
                         Cms cms = new Cms(Convert.FromBase64String(objData.data));
                         byte[] outSigned;
-                        X509Certificate2 certificateXml = hashToken.GetCertificate(certificate.GetSerialNumberString());
-                        result = cms.Sign(out outSigned, certificateXml);
-                        hex = BuildSignResult(result, outSigned, objData.type, certificateXml.GetSerialNumberString());
-                        retData.Add(hex);
+                        X509Certificate2 certificateCms = certificateHandle.GetCertificate(certificate.GetSerialNumberString());
+                        result = cms.Sign(out outSigned, certificateCms);
+                        signResult = BuildSignResult(result, outSigned, objData.type, certificateCms.GetSerialNumberString());
+                        retData.Add(signResult);
                         index = result;
                     }
                     else if (objData.type.Equals(LookupString(21346)))
                     {
                         Cms cms = new Cms(Convert.FromBase64String(objData.data));
                         byte[] outSigned;
-                        X509Certificate2 certificateHash = hashToken.GetCertificate(certificate.GetSerialNumberString());
+                        X509Certificate2 certificateHash = certificateHandle.GetCertificate(certificate.GetSerialNumberString());
                         result = cms.SignHash(out outSigned, certificateHash);
-                        hex = BuildSignResult(result, outSigned, objData.type, certificateHash.GetSerialNumberString());
-                        retData.Add(hex);
+                        signResult = BuildSignResult(result, outSigned, objData.type, certificateHash.GetSerialNumberString());
+                        retData.Add(signResult);
                         index = result;
                     }
                     else if (objData.type.Equals(LookupString(21364)))
@@ -474,7 +474,7 @@ namespace WebSocketsCmd.Server
                         result = 3;
                         byte[] byteData = null;
                         byte[] outSigned = null;
-                        string dataB64 = null;
+                        string serial = null;
                         try
                         {
                             SHA1 sha1 = new SHA1Managed();
@@ -489,13 +489,13 @@ namespace WebSocketsCmd.Server
                         if (byteData != null)
                         {
                             Cms cms = new Cms(byteData);
-                            X509Certificate2 certificateXml2 = hashToken.GetCertificate(certificate.GetSerialNumberString());
-                            result = cms.SignHash(out outSigned, certificateXml2);
-                            dataB64 = certificateXml2.GetSerialNumberString();
+                            X509Certificate2 certificateSha1 = certificateHandle.GetCertificate(certificate.GetSerialNumberString());
+                            result = cms.SignHash(out outSigned, certificateSha1);
+                            serial = certificateSha1.GetSerialNumberString();
                         }
 
-                        hex = BuildSignResult(result, outSigned, objData.type, dataB64);
-                        retData.Add(hex);
+                        signResult = BuildSignResult(result, outSigned, objData.type, serial);
+                        retData.Add(signResult);
                         index = result;
                     }
                 }
@@ -506,9 +506,7 @@ namespace WebSocketsCmd.Server
                 Utils.LOG(LookupString(21448), ex.Message);
             }
             // The documents signed before the failure are kept, followed by the error.
-            string errHex;
-            errHex = BuildSignResult(3, null, "");
-            retData.Add(errHex);
+            retData.Add(BuildSignResult(3, null, ""));
             return JsonConvert.SerializeObject(retData);
         }
 
@@ -604,26 +602,23 @@ namespace WebSocketsCmd.Server
 
         public string SignMessage(JArray jArray)
         {
-            List<string> data;
-            data = JArrayToArray(jArray);
+            List<string> data = JArrayToArray(jArray);
             if (data == null || data.Count < 1)
             {
                 Utils.LOG("SignMessage", "Data is null");
                 return invalidInputResult;
             }
 
-            string clientMessage;
-            clientMessage = data[0];
+            string clientMessage = data[0];
             return PrivoRio.Common.Utils.SignMessage(signConnectionString, signUserName, clientMessage);
         }
 
         private string ToHexString(string text)
         {
             StringBuilder builder = new StringBuilder();
-            string source = text;
-            for (int i = 0; i < source.Length; i++)
+            for (int i = 0; i < text.Length; i++)
             {
-                char c = source[i];
+                char c = text[i];
                 builder.Append(Convert.ToInt32(c).ToString("x2"));
             }
             return builder.ToString();
@@ -750,14 +745,12 @@ namespace WebSocketsCmd.Server
 
         public int ShowCertificateViewer(JArray jArray)
         {
-            int result;
             try
             {
                 List<string> data = JArrayToArray(jArray);
                 if (data.Count > 0)
                 {
-                    result = CertificateHandle.ShowCertificateViewer(data[0]);
-                    return result;
+                    return CertificateHandle.ShowCertificateViewer(data[0]);
                 }
                 else
                 {
@@ -793,7 +786,7 @@ namespace WebSocketsCmd.Server
         public string SetGetCertFromUsbToken(JArray jArray)
         {
             List<string> data = JArrayToArray(jArray);
-            bool otp = false;
+            bool onlyToken = false;
             if (data == null)
             {
                 return CreateJsonResult(-1, "", "Invalid params");
@@ -804,13 +797,13 @@ namespace WebSocketsCmd.Server
                 {
                     if (data[0].Equals("true"))
                     {
-                        otp = true;
+                        onlyToken = true;
                     }
                 } else
                 {
                     return CreateJsonResult(-1, "", "Invalid params");
                 }
-                GetCertOnlyFromToken = otp;
+                GetCertOnlyFromToken = onlyToken;
                 return CreateJsonResult(1, "", "Success");
             }
         }
@@ -897,7 +890,7 @@ namespace WebSocketsCmd.Server
         public string ConvertOfficeToPdf(JArray jArray)
         {
             List<string> data = JArrayToArray(jArray);
-            string intpuFile = null;
+            string inputFile = null;
             string outFile = "";
             if (data != null)
             {
@@ -905,7 +898,7 @@ namespace WebSocketsCmd.Server
                 {
                     try
                     {
-                        intpuFile = data[0];
+                        inputFile = data[0];
                         outFile = data[1];
                     }
                     catch (Exception)
@@ -914,7 +907,7 @@ namespace WebSocketsCmd.Server
                     }
                 }
             }
-            return DocumentHandle.ConvertOfficeToPdf(intpuFile, outFile);
+            return DocumentHandle.ConvertOfficeToPdf(inputFile, outFile);
         }        
     }
 

@@ -170,11 +170,11 @@ namespace SelnoTra
             {
                 // The list is built from whatever "*.lang" files sit in the folder. A missing
                 // folder throws and leaves LANGUAGE_LIST empty.
-                foreach (string str2 in Directory.GetFiles(LanguageOption.languageFolder, "*.lang"))
+                foreach (string languageFile in Directory.GetFiles(LanguageOption.languageFolder, "*.lang"))
                 {
                     try
                     {
-                        using (StreamReader reader = new StreamReader(str2))
+                        using (StreamReader reader = new StreamReader(languageFile))
                         {
                             string str = "";
                             // Only the first non-blank, non-comment line of each file is examined.
@@ -196,7 +196,7 @@ namespace SelnoTra
                                     // Keys are display names and values are full file paths. A second
                                     // file with the same display name throws on Add, and that file is
                                     // skipped by the catch.
-                                    this.LANGUAGE_LIST.Add(strArray[1].Trim(), str2);
+                                    this.LANGUAGE_LIST.Add(strArray[1].Trim(), languageFile);
                                     break;
                                 }
                             }

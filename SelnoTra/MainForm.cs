@@ -18,7 +18,7 @@ namespace SelnoTra
         /// <summary>
         /// Fixed scan region in centimetres, sent only when "Use area" is checked.
         /// </summary>
-        private static AreaSettings myArea = new AreaSettings(Units.Centimeters, (float)0.1, (float)5.7, (float)(2.6999998), (float)(8.299999));
+        private static AreaSettings myArea = new AreaSettings(Units.Centimeters, 0.1f, 5.7f, 2.6999998f, 8.299999f);
         /// <summary>
         /// Win32 MB_TOPMOST flag, which MessageBoxOptions has no named member for. It keeps the
         /// continue prompt above other topmost windows, this form included.
@@ -98,7 +98,7 @@ namespace SelnoTra
             this.FormClosing += new FormClosingEventHandler(Form_FormClosing);
             this.TopLevel = true;
             this.TopMost = true;
-            byte[] b = SelnoTraCommon.ReadFileToByte(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\SelnoTra\\" + "option.json");
+            byte[] b = SelnoTraCommon.ReadFileToByte(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\" + SELNOTRA_FOLDER + "\\" + "option.json");
             if (b != null)
             {
                 String option = System.Text.Encoding.Default.GetString(b);
@@ -138,7 +138,7 @@ namespace SelnoTra
         //---------------------------------------------
         void SetVariables()
         {
-            // The prompt text and title used in ContinueScaning are set here and stay null until
+            // The prompt text and title used in ContinueScanning are set here and stay null until
             // this runs.
             this.Text = lOptions.LANGUAGE_DICT["MAIN_TITLE"];
             cb_useADF.Text = lOptions.LANGUAGE_DICT["USE_FEED_TEXT"];
@@ -199,7 +199,7 @@ namespace SelnoTra
             // saved as false.
             OptionSelected op = new OptionSelected(cb_useADF.Checked, false, cb_blackWhite.Checked, cb_showUI.Checked, false, false, false, cb_useDuplex.Checked);
             // Options are saved before scanning starts, so they persist even if the scan fails.
-            String orPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\SelnoTra\\";
+            String orPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\" + SELNOTRA_FOLDER + "\\";
             if (!Directory.Exists(orPath))
             {
                 Directory.CreateDirectory(orPath);
@@ -294,22 +294,20 @@ namespace SelnoTra
                 image = null;
             }
             iTextSharp.text.Image jpg = iTextSharp.text.Image.GetInstance(bitmap, ImageFormat.Jpeg);
-            float width = sPdfDocument.PageSize.Width - 0;
-            float height = sPdfDocument.PageSize.Height - 0;
+            float width = sPdfDocument.PageSize.Width;
+            float height = sPdfDocument.PageSize.Height;
             // dat anh tren trang
             jpg.SetAbsolutePosition(0f, 0f);
             jpg.ScaleToFit(width, height);
-            var ratio = 0f;
-
             // ScalePercent replaces the size ScaleToFit just set. Height × (800 / height) × 1.05
             // gives 840 points, whatever the pixel height, just under A4's 842; a page wider than
             // that allows is scaled to the page width instead.
-            ratio = Math.Min(800f / jpg.Height, width / 1.05f / jpg.Width);
+            float ratio = Math.Min(800f / jpg.Height, width / 1.05f / jpg.Width);
 
             jpg.ScalePercent(ratio * 105);
             jpg.Alignment = Element.ALIGN_CENTER;
             // The document is opened with the first page, not when created. Close in
-            // ContinueScaning is reached only when nrOfScans > 0, so it follows an Open.
+            // ContinueScanning is reached only when nrOfScans > 0, so it follows an Open.
             sPdfDocument.Open();
             sPdfWriter.DirectContent.AddImage(jpg);
             // Each image gets its own page.
@@ -319,7 +317,7 @@ namespace SelnoTra
         private void twain_ScanningComplete(object sender, ScanningCompleteEventArgs e)
         {
             this.Enabled = true;
-            ContinueScaning();
+            ContinueScanning();
         }
 
         //---------------------------------------------
@@ -333,14 +331,14 @@ namespace SelnoTra
                 {
                     addOneImage(page);
                 }
-                // Counts only non-null images; ContinueScaning prompts only when this is above
+                // Counts only non-null images; ContinueScanning prompts only when this is above
                 // zero.
                 nrOfScans++;
                 e.Image.Dispose();
             }
         }
 
-        private void ContinueScaning()
+        private void ContinueScanning()
         {
             try
             {
@@ -388,7 +386,7 @@ namespace SelnoTra
             Close();
         }
         //---------------------------------------------
-        //	Method to call when form is clossing
+        //	Method to call when form is closing
         private void Form_FormClosing(object sender, CancelEventArgs e)
         {
             // A close before Scan was pressed counts as a user cancel. After that, the status set

@@ -82,7 +82,6 @@ namespace SelnoTra
 
         public static byte[] ReadFileToByte(string filePath)
         {
-            byte[] data;
             try
             {
                 // Every failure returns null, and the catch does not log, so callers cannot tell a
@@ -95,8 +94,7 @@ namespace SelnoTra
                 {
                     throw (new NullReferenceException(@"Directory File"));
                 }
-                data = File.ReadAllBytes(filePath);
-                return data;
+                return File.ReadAllBytes(filePath);
             }
             catch (Exception)
             {
@@ -119,9 +117,9 @@ namespace SelnoTra
                 // FileMode.Create truncates any existing file at this path before writing.
                 using (FileStream writeFileData = new FileStream(filePath, FileMode.Create, FileAccess.Write))
                 {
-                    BinaryWriter breader = new BinaryWriter(writeFileData);
-                    breader.Write(data);
-                    breader.Flush();
+                    BinaryWriter writer = new BinaryWriter(writeFileData);
+                    writer.Write(data);
+                    writer.Flush();
                     Ret = true;
                 }
             }

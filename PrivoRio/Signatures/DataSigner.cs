@@ -10,7 +10,7 @@ namespace PrivoRio.Signatures
         public DataSigner()
         {
 
-            DigestAlgorithm = CryptoConfig.MapNameToOID(DataHashAlogrithm.SHA256);
+            DigestAlgorithm = CryptoConfig.MapNameToOID(DataHashAlgorithm.SHA256);
         }
     }
 }

@@ -30,8 +30,8 @@ namespace EnvironmentConfig
         private static readonly String APP_NAME = "NORVOVAN-CA Plugin";
         private static readonly String InternetExplorerModule = "InternetExplorerModule.dll";
         private static readonly String UPDATE_NAME = "\\Update.exe";
-        private static String pathTmpFolder = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + LOG_FOLDER;
-        private const string LOG_FOLDER = "\\NORVOVAN Plugin\\Tmp";
+        private static String pathTmpFolder = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + TMP_FOLDER;
+        private const string TMP_FOLDER = "\\NORVOVAN Plugin\\Tmp";
 
         public static string GetCurrentLanguage()
         {
@@ -201,9 +201,9 @@ namespace EnvironmentConfig
 
         static String GetExeFolder()
         {
-            String SoftwareKeyX86 = String.Format("SOFTWARE\\NORVOVAN Software\\NORVOVAN-CA Plugin");
-            String SoftwareKeyX64 = String.Format("SOFTWARE\\WOW6432Node\\NORVOVAN Software\\NORVOVAN-CA Plugin");
-            String SoftwareKeyNormal = String.Format("SOFTWARE\\NORVOVAN Software\\NORVOVAN-CA Plugin");
+            String SoftwareKeyX86 = "SOFTWARE\\NORVOVAN Software\\NORVOVAN-CA Plugin";
+            String SoftwareKeyX64 = "SOFTWARE\\WOW6432Node\\NORVOVAN Software\\NORVOVAN-CA Plugin";
+            String SoftwareKeyNormal = "SOFTWARE\\NORVOVAN Software\\NORVOVAN-CA Plugin";
             String currentFolder = null;
             try
             {

@@ -96,7 +96,6 @@ namespace InternetExplorerModule
                         }
                     }
                 }
-                PrivoRio.Signatures.CertificateHandle handle = new PrivoRio.Signatures.CertificateHandle();
                 Utils.LOG(this.GetType().ToString(), service_name.ToString());
                 DocumentScanner.Scanner scanner = new DocumentScanner.Scanner();
                 switch ((functionId)service_name)

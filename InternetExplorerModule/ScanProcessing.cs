@@ -15,12 +15,12 @@ namespace InternetExplorerModule
         public string Scan(JArray jArray)
         {
             string options = null;
-            List<string> o = WebSocketsCmd.Server.DocumentSigner.JArrayToArray(jArray);
-            // An empty array makes o[0] throw; options then stays null and the form keeps its own
-            // saveFileAfterScan default.
+            List<string> parameters = WebSocketsCmd.Server.DocumentSigner.JArrayToArray(jArray);
+            // An empty array makes parameters[0] throw; options then stays null and the form keeps
+            // its own saveFileAfterScan default.
             try
             {
-                options = o[0];
+                options = parameters[0];
             }
             catch (Exception)
             {
@@ -74,10 +74,10 @@ namespace InternetExplorerModule
         public string GetDataScanned(JArray jArray)
         {
             string options = null;
-            List<string> o = WebSocketsCmd.Server.DocumentSigner.JArrayToArray(jArray);
+            List<string> parameters = WebSocketsCmd.Server.DocumentSigner.JArrayToArray(jArray);
             try
             {
-                options = o[0];
+                options = parameters[0];
             }
             catch (Exception)
             {

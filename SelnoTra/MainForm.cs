@@ -243,7 +243,7 @@ namespace SelnoTra
         //---------------------------------------------
         private void btn_showDiagnostics_Click(object sender, EventArgs e)
         {
-            Diagnostics d = new Diagnostics(new WinFormsWindowMessageHook(this));
+            new Diagnostics(new WinFormsWindowMessageHook(this));
         }
 
         private void CreatePDFStarter()
